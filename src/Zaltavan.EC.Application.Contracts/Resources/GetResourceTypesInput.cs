@@ -1,0 +1,22 @@
+using Volo.Abp.Application.Dtos;
+
+namespace Zaltavan.EC.Resources;
+
+public class GetResourceTypesInput : PagedAndSortedResultRequestDto
+{
+    public string? FilterText { get; set; }
+
+    public string? Name { get; set; }
+
+    public string? DisplayName { get; set; }
+
+    public string? Alias { get; set; }
+
+    public string? Description { get; set; }
+
+    public bool? IsMustBeSubscribed { get; set; }
+
+    public int? DisplayOrderMin { get; set; }
+
+    public int? DisplayOrderMax { get; set; }
+}

@@ -1,0 +1,18 @@
+using System;
+
+namespace Zaltavan.EC.Resources;
+
+public class ResourceCategoryCreateDto
+{
+    public string? Name { get; set; }
+
+    public string? DisplayName { get; set; }
+
+    public string? Alias { get; set; }
+
+    public string? Description { get; set; }
+
+    public Guid? ParentId { get; set; }
+
+    public int DisplayOrder { get; set; }
+}

@@ -1,0 +1,9 @@
+using Volo.Abp.Localization;
+
+namespace Zaltavan.EC.Localization
+{
+    [LocalizationResourceName("EC")]
+    public class ECResource
+    {
+    }
+}

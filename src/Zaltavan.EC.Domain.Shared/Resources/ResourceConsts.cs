@@ -1,0 +1,11 @@
+namespace Zaltavan.EC.Resources;
+
+public static class ResourceConsts
+{
+    private const string DefaultSorting = "{0}DisplayOrder asc, {0}Name asc";
+
+    public static string GetDefaultSorting(bool withEntityName)
+    {
+        return string.Format(DefaultSorting, withEntityName ? "Resource." : string.Empty);
+    }
+}

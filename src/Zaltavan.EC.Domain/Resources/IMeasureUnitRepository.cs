@@ -1,0 +1,33 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using Volo.Abp.Domain.Repositories;
+
+namespace Zaltavan.EC.Resources;
+
+public interface IMeasureUnitRepository : IRepository<MeasureUnit, Guid>
+{
+    Task<List<MeasureUnit>> GetListAsync(
+        string? filterText,
+        string? name,
+        string? displayName,
+        string? alias,
+        string? description,
+        int? displayOrderMin,
+        int? displayOrderMax,
+        string? sorting = null,
+        int maxResultCount = int.MaxValue,
+        int skipCount = 0,
+        CancellationToken cancellationToken = default);
+
+    Task<long> GetCountAsync(
+        string? filterText,
+        string? name,
+        string? displayName,
+        string? alias,
+        string? description,
+        int? displayOrderMin,
+        int? displayOrderMax,
+        CancellationToken cancellationToken = default);
+}

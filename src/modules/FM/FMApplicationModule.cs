@@ -1,0 +1,8 @@
+using Volo.Abp.Modularity;
+
+namespace Zaltavan.FM
+{
+    public class FMApplicationModule : AbpModule
+    {
+    }
+}

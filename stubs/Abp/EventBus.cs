@@ -1,0 +1,44 @@
+// Stand-in for ABP's distributed event bus (Volo.Abp.EventBus): PublishAsync hands the event to every
+// registered IDistributedEventHandler<TEvent>, in process.
+using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
+using Volo.Abp.DependencyInjection;
+
+namespace Volo.Abp.EventBus
+{
+    public interface IEventHandler { }
+}
+
+namespace Volo.Abp.EventBus.Distributed
+{
+    using System;
+    using Volo.Abp.EventBus;
+
+    public interface IDistributedEventHandler<in TEvent> : IEventHandler
+    {
+        Task HandleEventAsync(TEvent eventData);
+    }
+
+    public interface IDistributedEventBus
+    {
+        Task PublishAsync<TEvent>(TEvent eventData, bool onUnitOfWorkComplete = true, bool useOutbox = true) where TEvent : class;
+    }
+
+    public class InProcessDistributedEventBus : IDistributedEventBus, ITransientDependency
+    {
+        private readonly IServiceProvider _serviceProvider;
+
+        public InProcessDistributedEventBus(IServiceProvider serviceProvider)
+        {
+            _serviceProvider = serviceProvider;
+        }
+
+        public async Task PublishAsync<TEvent>(TEvent eventData, bool onUnitOfWorkComplete = true, bool useOutbox = true) where TEvent : class
+        {
+            foreach (var handler in _serviceProvider.GetServices<IDistributedEventHandler<TEvent>>())
+            {
+                await handler.HandleEventAsync(eventData);
+            }
+        }
+    }
+}
