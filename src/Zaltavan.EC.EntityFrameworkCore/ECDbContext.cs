@@ -2,7 +2,11 @@ using Microsoft.EntityFrameworkCore;
 using Volo.Abp.EntityFrameworkCore;
 using Volo.Abp.Identity;
 using Volo.Saas.Tenants;
+using Zaltavan.EC.Payments;
 using Zaltavan.EC.Resources;
+using Zaltavan.EC.Subscriptions;
+using Zaltavan.School.Staffs;
+using Zaltavan.Schools;
 
 namespace Zaltavan.EC.EntityFrameworkCore
 {
@@ -14,6 +18,13 @@ namespace Zaltavan.EC.EntityFrameworkCore
         public DbSet<ResourceType> ResourceTypes { get; set; } = null!;
         public DbSet<ResourceCategory> ResourceCategories { get; set; } = null!;
         public DbSet<Resource> Resources { get; set; } = null!;
+        public DbSet<Subscription> Subscriptions { get; set; } = null!;
+        public DbSet<SubscriptionChange> SubscriptionChanges { get; set; } = null!;
+        public DbSet<SubscriptionPayment> SubscriptionPayments { get; set; } = null!;
+        public DbSet<SubscriptionItem> SubscriptionItems { get; set; } = null!;
+        public DbSet<SubscriptionItemChange> SubscriptionItemChanges { get; set; } = null!;
+        public DbSet<SubscriptionItemObserver> SubscriptionItemObservers { get; set; } = null!;
+        public DbSet<Staff> Staffs { get; set; } = null!;
 
         public ECDbContext(DbContextOptions<ECDbContext> options) : base(options)
         {
@@ -27,6 +38,13 @@ namespace Zaltavan.EC.EntityFrameworkCore
             builder.Entity<ResourceType>().ToTable("AppResourceTypes");
             builder.Entity<ResourceCategory>().ToTable("AppResourceCategories");
             builder.Entity<Resource>().ToTable("AppResources");
+            builder.Entity<Subscription>().ToTable("AppSubscriptions");
+            builder.Entity<SubscriptionChange>().ToTable("AppSubscriptionChanges");
+            builder.Entity<SubscriptionPayment>().ToTable("AppSubscriptionPayments");
+            builder.Entity<SubscriptionItem>().ToTable("AppSubscriptionItems");
+            builder.Entity<SubscriptionItemChange>().ToTable("AppSubscriptionItemChanges");
+            builder.Entity<SubscriptionItemObserver>().ToTable("AppSubscriptionItemObservers");
+            builder.Entity<Staff>().ToTable(SchoolDbProperties.DbTablePrefix + "Staffs");
 
             base.OnModelCreating(builder);
         }

@@ -67,6 +67,15 @@ namespace Volo.Abp.Domain.Entities
     }
 }
 
+namespace System
+{
+    public static class AbpStringExtensions
+    {
+        public static bool IsNullOrWhiteSpace(this string? str) => string.IsNullOrWhiteSpace(str);
+        public static bool IsNullOrEmpty(this string? str) => string.IsNullOrEmpty(str);
+    }
+}
+
 namespace System.Linq
 {
     public static class AbpQueryableExtensions

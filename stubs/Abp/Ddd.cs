@@ -133,6 +133,11 @@ namespace Volo.Abp.Domain.Repositories
 {
     public interface IRepository { }
 
+    public interface IRepositoryWithDbContext
+    {
+        IDisposable DisableTracking();
+    }
+
     public interface IReadOnlyRepository<TEntity> : IRepository where TEntity : class
     {
         Task<IQueryable<TEntity>> GetQueryableAsync();
@@ -165,6 +170,12 @@ namespace Volo.Abp.Domain.Repositories
 
     public static class RepositoryAsyncExtensions
     {
+        /// <summary>Queries read without change tracking until the result is disposed.</summary>
+        public static IDisposable DisableTracking(this IRepository repository)
+        {
+            return ((IRepositoryWithDbContext)repository).DisableTracking();
+        }
+
         public static async Task<int> CountAsync<T>(this IReadOnlyRepository<T> repository, Expression<Func<T, bool>> predicate, CancellationToken cancellationToken = default)
             where T : class
         {

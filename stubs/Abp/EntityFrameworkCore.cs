@@ -135,7 +135,16 @@ namespace Volo.Abp.EntityFrameworkCore
         private static readonly MethodInfo ConfigureFiltersMethod =
             typeof(AbpDbContext<TDbContext>).GetMethod(nameof(ConfigureGlobalFilters), BindingFlags.NonPublic | BindingFlags.Instance)!;
 
-        protected AbpDbContext(DbContextOptions<TDbContext> options) : base(options) { }
+        protected AbpDbContext(DbContextOptions<TDbContext> options) : base(options)
+        {
+            ChangeTracker.Tracked += (_, e) =>
+            {
+                if (e.Entry.State == EntityState.Added)
+                {
+                    SetCreationProperties(e.Entry);
+                }
+            };
+        }
 
         /// <summary>Set by the container after construction.</summary>
         public IServiceProvider ServiceProvider { get; set; } = null!;
@@ -219,36 +228,48 @@ namespace Volo.Abp.EntityFrameworkCore
 
         private void ApplyAbpConcepts()
         {
-            var now = ServiceProvider?.GetService<IClock>()?.Now ?? DateTime.Now;
-            var userId = ServiceProvider?.GetService<ICurrentUser>()?.Id;
             foreach (var entry in ChangeTracker.Entries().ToList())
             {
                 switch (entry.State)
                 {
                     case EntityState.Added:
-                        if (entry.Entity is IHasCreationTime created && created.CreationTime == default)
-                        {
-                            created.CreationTime = now;
-                        }
-                        if (entry.Entity is IMayHaveCreator creator && creator.CreatorId == null)
-                        {
-                            creator.CreatorId = userId;
-                        }
+                        SetCreationProperties(entry);
                         break;
                     case EntityState.Modified:
-                        SetModification(entry.Entity, now, userId);
+                        SetModification(entry.Entity, Now, CurrentUserId);
                         break;
                     case EntityState.Deleted when entry.Entity is ISoftDelete softDelete:
                         entry.State = EntityState.Modified;
                         softDelete.IsDeleted = true;
                         if (entry.Entity is IDeletionAuditedObject deleted)
                         {
-                            deleted.DeletionTime = now;
-                            deleted.DeleterId = userId;
+                            deleted.DeletionTime = Now;
+                            deleted.DeleterId = CurrentUserId;
                         }
-                        SetModification(entry.Entity, now, userId);
+                        SetModification(entry.Entity, Now, CurrentUserId);
                         break;
                 }
+            }
+        }
+
+        private DateTime Now => ServiceProvider?.GetService<IClock>()?.Now ?? DateTime.Now;
+
+        private Guid? CurrentUserId => ServiceProvider?.GetService<ICurrentUser>()?.Id;
+
+        /// <summary>Set as soon as an entity is added, as ABP does, so that a new entity's DTO carries them before saving.</summary>
+        private void SetCreationProperties(EntityEntry entry)
+        {
+            if (entry.Entity is IMultiTenant { TenantId: null } && entry.Metadata.FindProperty(nameof(IMultiTenant.TenantId)) is { } tenantProperty)
+            {
+                entry.Property(tenantProperty.Name).CurrentValue = ServiceProvider?.GetService<ICurrentTenant>()?.Id;
+            }
+            if (entry.Entity is IHasCreationTime created && created.CreationTime == default)
+            {
+                created.CreationTime = Now;
+            }
+            if (entry.Entity is IMayHaveCreator creator && creator.CreatorId == null)
+            {
+                creator.CreatorId = CurrentUserId;
             }
         }
 
@@ -270,7 +291,7 @@ namespace Volo.Abp.EntityFrameworkCore
 
 namespace Volo.Abp.Domain.Repositories.EntityFrameworkCore
 {
-    public class EfCoreRepository<TDbContext, TEntity, TKey> : IRepository<TEntity, TKey>, ITransientDependency
+    public class EfCoreRepository<TDbContext, TEntity, TKey> : IRepository<TEntity, TKey>, IRepositoryWithDbContext, ITransientDependency
         where TDbContext : DbContext
         where TEntity : class, IEntity<TKey>
     {
@@ -286,6 +307,14 @@ namespace Volo.Abp.Domain.Repositories.EntityFrameworkCore
         protected async Task<DbSet<TEntity>> GetDbSetAsync() => (await GetDbContextAsync()).Set<TEntity>();
 
         public virtual async Task<IQueryable<TEntity>> GetQueryableAsync() => (await GetDbSetAsync()).AsQueryable();
+
+        public IDisposable DisableTracking()
+        {
+            var changeTracker = _dbContextProvider.GetDbContextAsync().GetAwaiter().GetResult().ChangeTracker;
+            var previous = changeTracker.QueryTrackingBehavior;
+            changeTracker.QueryTrackingBehavior = QueryTrackingBehavior.NoTracking;
+            return new Volo.Abp.Security.Claims.DisposeAction(() => changeTracker.QueryTrackingBehavior = previous);
+        }
 
         protected CancellationToken GetCancellationToken(CancellationToken preferredValue = default) => preferredValue;
 

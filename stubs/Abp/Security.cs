@@ -61,7 +61,7 @@ namespace Volo.Abp.Security.Claims
         }
     }
 
-    internal class DisposeAction : IDisposable
+    public class DisposeAction : IDisposable
     {
         private readonly Action _action;
         public DisposeAction(Action action) { _action = action; }
@@ -124,19 +124,30 @@ namespace Volo.Abp.MultiTenancy
 
         private readonly AsyncLocal<TenantScope?> _scope = new();
         private readonly ICurrentPrincipalAccessor _principalAccessor;
+        private readonly IHttpContextAccessor _httpContextAccessor;
 
-        public CurrentTenant(ICurrentPrincipalAccessor principalAccessor)
+        public CurrentTenant(ICurrentPrincipalAccessor principalAccessor, IHttpContextAccessor httpContextAccessor)
         {
             _principalAccessor = principalAccessor;
+            _httpContextAccessor = httpContextAccessor;
         }
 
         public bool IsAvailable => Id.HasValue;
 
         public Guid? Id => _scope.Value != null
             ? _scope.Value.Id
-            : CurrentUser.ParseGuid(_principalAccessor.Principal?.FindFirst(AbpClaimTypes.TenantId)?.Value);
+            : CurrentUser.ParseGuid(_principalAccessor.Principal?.FindFirst(AbpClaimTypes.TenantId)?.Value ?? RequestedTenant());
 
         public string? Name => _scope.Value?.Name;
+
+        /// <summary>An anonymous request names its tenant as ABP's clients do: the __tenant header or query value.</summary>
+        private string? RequestedTenant()
+        {
+            var request = _httpContextAccessor.HttpContext?.Request;
+            return request == null ? null : request.Headers[TenantKey].FirstOrDefault() ?? request.Query[TenantKey].FirstOrDefault();
+        }
+
+        public const string TenantKey = "__tenant";
 
         public IDisposable Change(Guid? id, string? name = null)
         {

@@ -95,6 +95,16 @@ namespace Zaltavan.EC.Tests
             return user;
         }
 
+        /// <summary>Puts rows straight into the database, as other modules and earlier steps would have.</summary>
+        protected T Seed<T>(T entity) where T : class
+        {
+            using var scope = RootServices.CreateScope();
+            var db = scope.ServiceProvider.GetRequiredService<ECDbContext>();
+            db.Add(entity);
+            db.SaveChanges();
+            return entity;
+        }
+
         public void Dispose()
         {
             _principal?.Dispose();

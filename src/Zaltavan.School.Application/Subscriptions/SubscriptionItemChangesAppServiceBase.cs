@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Linq.Dynamic.Core;
 using Zaltavan.EC;
+using Zaltavan.EC.Permissions;
 using Zaltavan.Schools;
 using Volo.Abp;
 using Volo.Abp.Application.Dtos;

@@ -1,0 +1,21 @@
+using System;
+
+namespace Zaltavan.EC.Subscriptions
+{
+    public class SubscriptionItemChangeCreateDto
+    {
+        public Guid SubscriptionItemId { get; set; }
+
+        public DateTime ChangedTime { get; set; }
+
+        public SubscriptionItemStatus State { get; set; }
+
+        public SubscriptionItemChangeReason ChangeReason { get; set; }
+
+        public DateTime? PlannedTime { get; set; }
+
+        public DateTime? ReplannedTime { get; set; }
+
+        public string? Remark { get; set; }
+    }
+}

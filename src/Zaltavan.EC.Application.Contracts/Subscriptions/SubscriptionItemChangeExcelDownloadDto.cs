@@ -1,0 +1,31 @@
+using System;
+
+namespace Zaltavan.EC.Subscriptions
+{
+    public class SubscriptionItemChangeExcelDownloadDto
+    {
+        public string DownloadToken { get; set; } = null!;
+
+        public string? FilterText { get; set; }
+
+        public DateTime? ChangedTimeMin { get; set; }
+
+        public DateTime? ChangedTimeMax { get; set; }
+
+        public DateTime? PlannedTimeMin { get; set; }
+
+        public DateTime? PlannedTimeMax { get; set; }
+
+        public DateTime? ReplannedTimeMin { get; set; }
+
+        public DateTime? ReplannedTimeMax { get; set; }
+
+        public SubscriptionItemStatus? State { get; set; }
+
+        public SubscriptionItemChangeReason? ChangeReason { get; set; }
+
+        public string? Remark { get; set; }
+
+        public Guid? SubscriptionItemId { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Zaltavan.EC.Subscriptions
+{
+    public class SubscriptionItemChangeWithNavigationPropertiesDto
+    {
+        public SubscriptionItemChangeDto SubscriptionItemChange { get; set; } = null!;
+
+        public SubscriptionItemDto? SubscriptionItem { get; set; }
+    }
+}

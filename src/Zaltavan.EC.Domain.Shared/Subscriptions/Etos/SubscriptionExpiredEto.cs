@@ -1,0 +1,31 @@
+using System;
+
+namespace Zaltavan.EC.Subscriptions
+{
+    /// <summary>
+    /// Published by the daily check when an expired subscription has been ended.
+    /// </summary>
+    [Serializable]
+    public class SubscriptionExpiredEto
+    {
+        public Guid? TenantId { get; set; }
+
+        public Guid? StudentId { get; set; }
+
+        public Guid UserId { get; set; }
+
+        public string? StudentName { get; set; }
+
+        public string? StudentNumber { get; set; }
+
+        public string? UserName { get; set; }
+
+        public string? ResourceName { get; set; }
+
+        public Guid SubscriptionId { get; set; }
+
+        public DateTime ExpiringDateTime { get; set; }
+
+        public bool IsSendSms { get; set; }
+    }
+}

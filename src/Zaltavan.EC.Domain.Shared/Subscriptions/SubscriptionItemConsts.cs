@@ -1,0 +1,12 @@
+namespace Zaltavan.EC.Subscriptions
+{
+    public static class SubscriptionItemConsts
+    {
+        private const string DefaultSorting = "{0}Name asc";
+
+        public static string GetDefaultSorting(bool withEntityName)
+        {
+            return string.Format(DefaultSorting, withEntityName ? "SubscriptionItem." : string.Empty);
+        }
+    }
+}

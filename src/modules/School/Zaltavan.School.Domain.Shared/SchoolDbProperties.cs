@@ -1,0 +1,7 @@
+namespace Zaltavan.Schools
+{
+    public static class SchoolDbProperties
+    {
+        public const string DbTablePrefix = "School";
+    }
+}
