@@ -6,6 +6,7 @@ using Zaltavan.EC.Payments;
 using Zaltavan.EC.Resources;
 using Zaltavan.EC.Subscriptions;
 using Zaltavan.School.Staffs;
+using Zaltavan.School.Students;
 using Zaltavan.Schools;
 
 namespace Zaltavan.EC.EntityFrameworkCore
@@ -25,6 +26,7 @@ namespace Zaltavan.EC.EntityFrameworkCore
         public DbSet<SubscriptionItemChange> SubscriptionItemChanges { get; set; } = null!;
         public DbSet<SubscriptionItemObserver> SubscriptionItemObservers { get; set; } = null!;
         public DbSet<Staff> Staffs { get; set; } = null!;
+        public DbSet<Student> Students { get; set; } = null!;
 
         public ECDbContext(DbContextOptions<ECDbContext> options) : base(options)
         {
@@ -45,6 +47,7 @@ namespace Zaltavan.EC.EntityFrameworkCore
             builder.Entity<SubscriptionItemChange>().ToTable("AppSubscriptionItemChanges");
             builder.Entity<SubscriptionItemObserver>().ToTable("AppSubscriptionItemObservers");
             builder.Entity<Staff>().ToTable(SchoolDbProperties.DbTablePrefix + "Staffs");
+            builder.Entity<Student>().ToTable(SchoolDbProperties.DbTablePrefix + "Students");
 
             base.OnModelCreating(builder);
         }

@@ -5,6 +5,10 @@ namespace Zaltavan.EC.Payments
 {
     public interface ISubscriptionPaymentManager
     {
+        Task<decimal> GetSubscriptionTotalPaymentAmountAsync(Guid? tenantId, Guid subscriptionId);
+
+        Task<decimal> GetSubscriptionCumulativePaymentAmountAsync(Guid? tenantId, Guid subscriptionId);
+
         Task<SubscriptionCurrentCumulativePaymentAmountResult> GetSubscriptionCurrentCumulativePaymentAmountAsync(Guid? tenantId, Guid subscriptionId, DateTime? beginDate, DateTime? endDate);
     }
 }
