@@ -1,6 +1,7 @@
 // Stand-ins for the ABP, ABP Commercial and EasyAbp modules this program depends on. AbpDddApplicationModule
 // registers the core services of the stand-ins; the others are empty (their features are not rebuilt),
-// except AbpIdentityApplicationModule, which adds the user mapping.
+// except AbpIdentityApplicationModule, which adds the user mapping. Also one placeholder type in each EasyAbp
+// namespace that the code imports without using a member of it.
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
@@ -63,7 +64,10 @@ namespace EasyAbp.PaymentService { public class PaymentServiceApplicationModule 
 namespace EasyAbp.PaymentService.Prepayment { public class PaymentServicePrepaymentApplicationModule : Volo.Abp.Modularity.AbpModule { } }
 namespace EasyAbp.PaymentService.WeChatPay { public class PaymentServiceWeChatPayApplicationModule : Volo.Abp.Modularity.AbpModule { } }
 namespace EasyAbp.FileManagement { public class FileManagementApplicationModule : Volo.Abp.Modularity.AbpModule { } }
+namespace EasyAbp.FileManagement.Files { public interface IFileAppService { } }
+namespace EasyAbp.FileManagement.Options { public class FileManagementOptions { } }
 namespace EasyAbp.Abp.SettingUi { public class AbpSettingUiApplicationModule : Volo.Abp.Modularity.AbpModule { } }
+namespace EasyAbp.Abp.SettingUi.SettingValues { public interface ISettingValueAppService { } }
 namespace EasyAbp.Abp.SettingUi.Options
 {
     public class AbpSettingUiOptions
