@@ -5,6 +5,7 @@ using Volo.Saas.Tenants;
 using Zaltavan.EC.Payments;
 using Zaltavan.EC.Resources;
 using Zaltavan.EC.Subscriptions;
+using Zaltavan.School.Grades;
 using Zaltavan.School.Staffs;
 using Zaltavan.School.Students;
 using Zaltavan.Schools;
@@ -27,6 +28,7 @@ namespace Zaltavan.EC.EntityFrameworkCore
         public DbSet<SubscriptionItemObserver> SubscriptionItemObservers { get; set; } = null!;
         public DbSet<Staff> Staffs { get; set; } = null!;
         public DbSet<Student> Students { get; set; } = null!;
+        public DbSet<Grade> Grades { get; set; } = null!;
 
         public ECDbContext(DbContextOptions<ECDbContext> options) : base(options)
         {
@@ -48,6 +50,7 @@ namespace Zaltavan.EC.EntityFrameworkCore
             builder.Entity<SubscriptionItemObserver>().ToTable("AppSubscriptionItemObservers");
             builder.Entity<Staff>().ToTable(SchoolDbProperties.DbTablePrefix + "Staffs");
             builder.Entity<Student>().ToTable(SchoolDbProperties.DbTablePrefix + "Students");
+            builder.Entity<Grade>().ToTable(SchoolDbProperties.DbTablePrefix + "Grades");
 
             base.OnModelCreating(builder);
         }

@@ -4,16 +4,20 @@ using Microsoft.AspNetCore.Localization;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp.AspNetCore.Mvc;
+using Volo.Abp.BackgroundWorkers.Quartz;
 using Volo.Abp.Localization;
 using Volo.Abp.Modularity;
+using Volo.Abp.Threading;
 using Zaltavan.EC.EntityFrameworkCore;
+using Zaltavan.EC.Subscriptions.BackgroundWorkers;
 
 namespace Zaltavan.EC.Web
 {
     [DependsOn(
         typeof(ECApplicationModule),
         typeof(ECEntityFrameworkCoreModule),
-        typeof(AbpAspNetCoreMvcModule)
+        typeof(AbpAspNetCoreMvcModule),
+        typeof(AbpBackgroundWorkersQuartzModule)
         )]
     public class ECWebModule : AbpModule
     {
@@ -33,6 +37,15 @@ namespace Zaltavan.EC.Web
             app.UseSession();
             app.UseAuthentication();
             app.UseEndpoints(endpoints => endpoints.MapControllers());
+
+            AsyncHelper.RunSync(async () =>
+            {
+                await context.AddBackgroundWorkerAsync<UserSubscriptionCheckWorker>();
+                await context.AddBackgroundWorkerAsync<SubscriptionWillExpireCheckWorker>();
+                await context.AddBackgroundWorkerAsync<SubscriptionPaymentTotalCheckWorker>();
+                await context.AddBackgroundWorkerAsync<SubscriptionExpiredCheckCheckWorker>();
+                await context.AddBackgroundWorkerAsync<SubscriptionItemStatusUpdateWorker>();
+            });
         }
     }
 }

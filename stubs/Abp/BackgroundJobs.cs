@@ -1,7 +1,8 @@
 // Stand-in for ABP's background jobs and workers on Quartz (Volo.Abp.BackgroundJobs(.Quartz),
 // Volo.Abp.BackgroundWorkers(.Quartz)): the scheduler starts with the program; a worker is a Quartz job
 // resolved from a new DI scope at each firing; EnqueueAsync runs the matching AsyncBackgroundJob<TArgs>
-// through Quartz, in its own scope, with its arguments carried as JSON.
+// through Quartz, in its own scope, with its arguments carried as JSON. AbpBackgroundWorkerOptions.IsEnabled = false
+// leaves the scheduler stopped (as ABP does), so that tests run workers and jobs themselves.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Specialized;
@@ -9,6 +10,7 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using Quartz;
 using Quartz.Impl;
@@ -100,6 +102,11 @@ namespace Volo.Abp.BackgroundWorkers
     public interface IBackgroundWorker
     {
     }
+
+    public class AbpBackgroundWorkerOptions
+    {
+        public bool IsEnabled { get; set; } = true;
+    }
 }
 
 namespace Volo.Abp.BackgroundWorkers.Quartz
@@ -177,7 +184,10 @@ namespace Volo.Abp.BackgroundWorkers.Quartz
 
         public override void OnApplicationInitialization(ApplicationInitializationContext context)
         {
-            context.ServiceProvider.GetRequiredService<IScheduler>().Start().GetAwaiter().GetResult();
+            if (context.ServiceProvider.GetRequiredService<IOptions<AbpBackgroundWorkerOptions>>().Value.IsEnabled)
+            {
+                context.ServiceProvider.GetRequiredService<IScheduler>().Start().GetAwaiter().GetResult();
+            }
         }
     }
 

@@ -1,5 +1,5 @@
 // Stand-in for ABP's distributed event bus (Volo.Abp.EventBus): PublishAsync hands the event to every
-// registered IDistributedEventHandler<TEvent>, in process.
+// registered IDistributedEventHandler<TEvent>, in process. Volo.Abp.EventBus.Local: only its namespace is imported.
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp.DependencyInjection;
@@ -41,4 +41,9 @@ namespace Volo.Abp.EventBus.Distributed
             }
         }
     }
+}
+
+namespace Volo.Abp.EventBus.Local
+{
+    public interface ILocalEventBus { }
 }

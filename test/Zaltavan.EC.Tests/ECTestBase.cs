@@ -5,6 +5,8 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Volo.Abp.BackgroundWorkers;
+using Volo.Abp.BackgroundWorkers.Quartz;
 using Volo.Abp.Identity;
 using Volo.Abp.Security.Claims;
 using Zaltavan.EC.EntityFrameworkCore;
@@ -12,9 +14,14 @@ using Volo.Abp.Modularity;
 
 namespace Zaltavan.EC.Tests
 {
-    [DependsOn(typeof(ECApplicationModule), typeof(ECEntityFrameworkCoreModule))]
+    /// <summary>The program's modules; the Quartz scheduler stays stopped, so that tests run the workers and jobs themselves.</summary>
+    [DependsOn(typeof(ECApplicationModule), typeof(ECEntityFrameworkCoreModule), typeof(AbpBackgroundWorkersQuartzModule))]
     public class ECTestModule : AbpModule
     {
+        public override void ConfigureServices(ServiceConfigurationContext context)
+        {
+            Configure<AbpBackgroundWorkerOptions>(options => options.IsEnabled = false);
+        }
     }
 
     /// <summary>

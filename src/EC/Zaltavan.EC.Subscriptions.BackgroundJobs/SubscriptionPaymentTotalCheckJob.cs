@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Threading.Tasks;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
 using Volo.Abp.Application.Dtos;
@@ -77,5 +79,55 @@ namespace Zaltavan.EC.Subscriptions.BackgroundJobs
             _logger = logger;
         }
 
+        [UnitOfWork]
+        public override async Task ExecuteAsync(SubscriptionPaymentTotalCheckJobArgs args)
+        {
+            using var uow = _unitOfWorkManager.Begin(requiresNew: true);
+            using (_currentTenant.Change(args.TenantId))
+            {
+                var query = from s in await _subscriptionRepository.GetQueryableAsync()
+                            join r in await _resourceRepository.GetQueryableAsync() on s.ResourceId equals r.Id
+                            where s.IsActive && s.Amount != null && r.IsCheckSubscriptionPaymentTotalEnabled
+                            select new { Subscription = s, Resource = r };
+                var subscriptions = await _asyncExecuter.ToListAsync(query);
+                _logger.LogInformation($"Tenant {args.TenantId} payment total checked Subscriptions count:{subscriptions.Count}");
+
+                foreach (var item in subscriptions)
+                {
+                    var subscription = item.Subscription;
+                    try
+                    {
+                        var totalPaymentAmount = await _subscriptionPaymentManager.GetSubscriptionTotalPaymentAmountAsync(subscription.TenantId, subscription.Id);
+                        if (totalPaymentAmount >= subscription.Amount!.Value)
+                        {
+                            continue;
+                        }
+
+                        var student = await _studentsAppService.GetByUserAsync(subscription.AppUserId);
+                        var user = await _appUserRepository.GetAsync(subscription.AppUserId);
+                        await _distributedEventBus.PublishAsync(new SubscriptionPaymentTotalInsufficientEto
+                        {
+                            TenantId = subscription.TenantId,
+                            StudentId = student?.Id,
+                            UserId = subscription.AppUserId,
+                            StudentName = student?.Name,
+                            StudentNumber = student?.SerialNumber,
+                            UserName = user.Surname + user.Name,
+                            ResourceName = item.Resource.DisplayName,
+                            SubscriptionId = subscription.Id,
+                            Amount = subscription.Amount.Value,
+                            TotalPaymentAmount = totalPaymentAmount,
+                            IsSendSms = student?.IsActive == true
+                        });
+                        _logger.LogInformation($"{item.Resource.DisplayName} for {student?.Name}({student?.SerialNumber} {user.Surname + user.Name}) has been paid {totalPaymentAmount} of {subscription.Amount}");
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.LogError(ex, $"Payment total of subscription {subscription.DisplayName} couldn't be checked");
+                    }
+                }
+            }
+            await uow.CompleteAsync();
+        }
     }
 }

@@ -23,6 +23,8 @@ namespace Zaltavan.School.Students
 
         public virtual Guid? AppUserId { get; set; }
 
+        public virtual Guid? GradeId { get; set; }
+
         /// <summary>The (local) day the student leaves the school.</summary>
         public virtual DateTime? CheckOutDate { get; set; }
     }
