@@ -1,10 +1,14 @@
+using EasyAbp.PaymentService.Payments;
 using Microsoft.EntityFrameworkCore;
 using Volo.Abp.EntityFrameworkCore;
 using Volo.Abp.Identity;
 using Volo.Saas.Tenants;
+using Zaltavan.FM.Charges;
+using Zaltavan.FM.Payments;
 using Zaltavan.EC.Payments;
 using Zaltavan.EC.Resources;
 using Zaltavan.EC.Subscriptions;
+using Zaltavan.School.Contacts;
 using Zaltavan.School.Staffs;
 using Zaltavan.School.Students;
 using Zaltavan.Schools;
@@ -27,6 +31,10 @@ namespace Zaltavan.EC.EntityFrameworkCore
         public DbSet<SubscriptionItemObserver> SubscriptionItemObservers { get; set; } = null!;
         public DbSet<Staff> Staffs { get; set; } = null!;
         public DbSet<Student> Students { get; set; } = null!;
+        public DbSet<ContactPerson> ContactPersons { get; set; } = null!;
+        public DbSet<ChargeItem> ChargeItems { get; set; } = null!;
+        public DbSet<PaymentMethod> PaymentMethods { get; set; } = null!;
+        public DbSet<Payment> Payments { get; set; } = null!;
 
         public ECDbContext(DbContextOptions<ECDbContext> options) : base(options)
         {
@@ -48,6 +56,16 @@ namespace Zaltavan.EC.EntityFrameworkCore
             builder.Entity<SubscriptionItemObserver>().ToTable("AppSubscriptionItemObservers");
             builder.Entity<Staff>().ToTable(SchoolDbProperties.DbTablePrefix + "Staffs");
             builder.Entity<Student>().ToTable(SchoolDbProperties.DbTablePrefix + "Students");
+            builder.Entity<ContactPerson>().ToTable(SchoolDbProperties.DbTablePrefix + "ContactPersons");
+            builder.Entity<ChargeItem>().ToTable("FMChargeItems");
+            builder.Entity<PaymentMethod>().ToTable("FMPaymentMethods");
+            builder.Entity<Payment>(b =>
+            {
+                b.ToTable("EasyAbpPaymentServicePayments");
+                b.HasMany(x => x.PaymentItems).WithOne().HasForeignKey("PaymentId");
+                b.Navigation(x => x.PaymentItems).AutoInclude();
+            });
+            builder.Entity<PaymentItem>().ToTable("EasyAbpPaymentServicePaymentItems");
 
             base.OnModelCreating(builder);
         }

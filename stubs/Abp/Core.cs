@@ -92,6 +92,19 @@ namespace System.Linq
     }
 }
 
+namespace System.Collections.Generic
+{
+    using System.Linq;
+
+    public static class AbpEnumerableExtensions
+    {
+        public static IEnumerable<T> WhereIf<T>(this IEnumerable<T> source, bool condition, Func<T, bool> predicate)
+        {
+            return condition ? source.Where(predicate) : source;
+        }
+    }
+}
+
 namespace Volo.Abp.Timing
 {
     public interface IClock
@@ -148,6 +161,8 @@ namespace Volo.Abp.Data
 
     public static class HasExtraPropertiesExtensions
     {
+        public static bool HasProperty(this IHasExtraProperties source, string name) => source.ExtraProperties.ContainsKey(name);
+
         public static TProperty? GetProperty<TProperty>(this IHasExtraProperties source, string name, TProperty? defaultValue = default)
         {
             if (!source.ExtraProperties.TryGetValue(name, out var value) || value == null)

@@ -26,6 +26,10 @@ namespace Volo.Abp.Castle
                    type.GetMethods().Any(m => m.IsDefined(typeof(AuthorizeAttribute), true) || m.IsDefined(typeof(UnitOfWorkAttribute), true));
         }
 
+        /// <summary>As ABP intercepts calls through a service's interface, non-virtual methods called that way are intercepted too.</summary>
+        private static Type[] ServiceInterfaces(Type type) => type.GetInterfaces()
+            .Where(i => typeof(IApplicationService).IsAssignableFrom(i) && i != typeof(IApplicationService)).ToArray();
+
         public static object Create(Type type, IServiceProvider serviceProvider)
         {
             var constructor = type.GetConstructors()
@@ -36,7 +40,7 @@ namespace Volo.Abp.Castle
                 .ToArray();
 
             var instance = ShouldProxy(type)
-                ? Generator.CreateClassProxy(type, args, new AbpServiceInterceptor(serviceProvider))
+                ? Generator.CreateClassProxy(type, ServiceInterfaces(type), ProxyGenerationOptions.Default, args, new AbpServiceInterceptor(serviceProvider))
                 : constructor.Invoke(args);
 
             if (instance is IHasLazyServiceProvider hasLazyServiceProvider)

@@ -45,3 +45,11 @@ namespace Volo.Abp.Settings
         }
     }
 }
+
+namespace Volo.Abp.SettingManagement
+{
+    /// <summary>Injected by services that call none of its members.</summary>
+    public interface ISettingManager { }
+
+    public class SettingManager : ISettingManager, Volo.Abp.DependencyInjection.ITransientDependency { }
+}

@@ -35,6 +35,7 @@ using Volo.Abp.Data;
 using Microsoft.Extensions.Logging;
 using Zaltavan.FM.Charges;
 using Zaltavan.FM.Payments;
+using Zaltavan.EC.Permissions;
 
 namespace Zaltavan.EC.Payments
 {

@@ -10,5 +10,9 @@ namespace Zaltavan.EC.Payments
         Task<decimal> GetSubscriptionCumulativePaymentAmountAsync(Guid? tenantId, Guid subscriptionId);
 
         Task<SubscriptionCurrentCumulativePaymentAmountResult> GetSubscriptionCurrentCumulativePaymentAmountAsync(Guid? tenantId, Guid subscriptionId, DateTime? beginDate, DateTime? endDate);
+
+        Task<string> GetNewSerialNumberAsync(Guid? tenantId);
+
+        Task<bool> IsMinimumPaymentPlacementIntervalValidAsync(Guid? tenantId, Guid appUserId);
     }
 }

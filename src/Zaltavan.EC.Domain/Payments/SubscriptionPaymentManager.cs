@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Domain.Services;
+using Volo.Abp.Settings;
 using Zaltavan.EC.Resources;
 using Zaltavan.EC.Subscriptions;
 
@@ -186,5 +187,37 @@ namespace Zaltavan.EC.Payments
         protected static DateTime? AsLocal(DateTime? local) => local == null ? null : DateTime.SpecifyKind(local.Value, DateTimeKind.Local);
 
         protected static decimal Round(decimal value) => Math.Round(value, 4, MidpointRounding.AwayFromZero);
+
+        /// <summary>The next payment number of the tenant: the local day (yyyyMMdd) and a 4-digit sequence within the day.</summary>
+        public virtual async Task<string> GetNewSerialNumberAsync(Guid? tenantId)
+        {
+            using (CurrentTenant.Change(tenantId))
+            {
+                var prefix = Clock.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
+                var numbers = await AsyncExecuter.ToListAsync((await _subscriptionPaymentRepository.GetQueryableAsync())
+                    .Where(x => x.Number != null && x.Number.StartsWith(prefix)).Select(x => x.Number!));
+                var last = numbers.Select(x => int.TryParse(x.Substring(prefix.Length), out var n) ? n : 0).DefaultIfEmpty().Max();
+                return prefix + (last + 1).ToString("D4", CultureInfo.InvariantCulture);
+            }
+        }
+
+        /// <summary>
+        /// False when the user's last payment order in the tenant was placed less than the setting
+        /// "EC.Subscription.MinimumPaymentPlacementInterval" seconds ago (0 or missing: no limit).
+        /// </summary>
+        public virtual async Task<bool> IsMinimumPaymentPlacementIntervalValidAsync(Guid? tenantId, Guid appUserId)
+        {
+            var interval = await LazyServiceProvider.LazyGetRequiredService<ISettingProvider>().GetAsync<int>("EC.Subscription.MinimumPaymentPlacementInterval");
+            if (interval <= 0)
+            {
+                return true;
+            }
+            using (CurrentTenant.Change(tenantId))
+            {
+                var last = await AsyncExecuter.FirstOrDefaultAsync((await _subscriptionPaymentRepository.GetQueryableAsync())
+                    .Where(x => x.AppUserId == appUserId).OrderByDescending(x => x.CreationTime).Select(x => (DateTime?)x.CreationTime));
+                return last == null || (Clock.Now - last.Value).TotalSeconds >= interval;
+            }
+        }
     }
 }

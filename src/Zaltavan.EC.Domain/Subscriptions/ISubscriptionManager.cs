@@ -1,5 +1,7 @@
 using System;
 using System.Threading.Tasks;
+using Zaltavan.EC.Payments;
+using Zaltavan.EC.Resources;
 
 namespace Zaltavan.EC.Subscriptions
 {
@@ -9,5 +11,11 @@ namespace Zaltavan.EC.Subscriptions
 
         Task<SubscriptionChange> CreateSubscriptionChangeAsync(Guid? tenantId, Guid subscriptionId, SubscriptionStatus state,
             SubscriptionChangeReason changeReason, Guid? creatorId, string? remark = null);
+
+        Task UpdateSubscriptionAsync(Guid? tenantId, Guid subscriptionId, bool isActive, bool? isInTrialPeriod, PaymentPeriodType paymentPeriodType,
+            Guid resourceId, ResourcePaymentType resourcePaymentType, DateTime? resourceBeginDateUtc, DateTime? resourceEndDateUtc,
+            Guid? operatorUserId, double dayCount, int subscriptionCount);
+
+        Task<decimal> GetUpgradePriceAsync(Resource currentResource, Resource targetResource, int remainingDayCount);
     }
 }

@@ -2,6 +2,8 @@ using System;
 using System.Threading.Tasks;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Domain.Services;
+using Zaltavan.EC.Payments;
+using Zaltavan.EC.Resources;
 
 namespace Zaltavan.EC.Subscriptions
 {
@@ -41,6 +43,89 @@ namespace Zaltavan.EC.Subscriptions
             };
 
             return await _subscriptionChangeRepository.InsertAsync(subscriptionChange);
+        }
+
+        /// <summary>
+        /// Applies a paid payment to its subscription: the active and trial flags and (when given) the resource and its type;
+        /// New and BuyNow take the payment's period, Extend and Upgrade move the end to the payment's end (without one, dayCount
+        /// days on from the end, or from now once ended); a count card adds the sessions bought. An expired subscription that
+        /// runs again is subscribed again; a new resource and a renewal are recorded as changes by the operator.
+        /// </summary>
+        public virtual async Task UpdateSubscriptionAsync(Guid? tenantId, Guid subscriptionId, bool isActive, bool? isInTrialPeriod, PaymentPeriodType paymentPeriodType,
+            Guid resourceId, ResourcePaymentType resourcePaymentType, DateTime? resourceBeginDateUtc, DateTime? resourceEndDateUtc,
+            Guid? operatorUserId, double dayCount, int subscriptionCount)
+        {
+            using (CurrentTenant.Change(tenantId))
+            {
+                var subscription = await _subscriptionRepository.GetAsync(subscriptionId);
+                var utcNow = Clock.Now.ToUniversalTime();
+                subscription.IsActive = isActive;
+                subscription.IsInTrialPeriod = isInTrialPeriod ?? subscription.IsInTrialPeriod;
+                var isResourceChanged = resourceId != Guid.Empty && resourceId != subscription.ResourceId;
+                if (isResourceChanged)
+                {
+                    subscription.ResourceId = resourceId;
+                    subscription.ResourceTypeId = (await LazyServiceProvider.LazyGetRequiredService<IRepository<Resource, Guid>>().GetAsync(resourceId)).ResourceTypeId;
+                }
+
+                if (resourcePaymentType is ResourcePaymentType.New or ResourcePaymentType.BuyNow)
+                {
+                    subscription.SubscriptionBeginDateUtc = resourceBeginDateUtc ?? subscription.SubscriptionBeginDateUtc;
+                    subscription.SubscriptionEndDateUtc = resourceEndDateUtc ?? subscription.SubscriptionEndDateUtc;
+                }
+                else if (resourceEndDateUtc.HasValue)
+                {
+                    subscription.SubscriptionEndDateUtc = resourceEndDateUtc;
+                }
+                else if (dayCount != 0 && subscription.SubscriptionType == SubscriptionType.Subscription)
+                {
+                    var from = subscription.SubscriptionEndDateUtc == null || subscription.IsSubscriptionEnded(utcNow) ? utcNow : subscription.SubscriptionEndDateUtc.Value;
+                    subscription.SubscriptionEndDateUtc = from.AddDays(dayCount);
+                }
+
+                if (subscription.SubscriptionType == SubscriptionType.CountCard && subscriptionCount != 0)
+                {
+                    subscription.Count = (subscription.Count ?? 0) + subscriptionCount;
+                    subscription.RemainingCount = (subscription.RemainingCount ?? 0) + subscriptionCount;
+                }
+
+                var isRenewed = subscription.State == SubscriptionStatus.Expired && isActive &&
+                                (subscription.SubscriptionType == SubscriptionType.CountCard ? subscription.RemainingCount > 0 : !subscription.IsSubscriptionEnded(utcNow));
+                if (isRenewed)
+                {
+                    subscription.State = SubscriptionStatus.Subscribed;
+                }
+                await _subscriptionRepository.UpdateAsync(subscription, true);
+
+                if (isResourceChanged)
+                {
+                    await CreateSubscriptionChangeAsync(tenantId, subscriptionId, subscription.State, SubscriptionChangeReason.AssignToAnotherResource, operatorUserId);
+                }
+                if (isRenewed)
+                {
+                    await CreateSubscriptionChangeAsync(tenantId, subscriptionId, SubscriptionStatus.Subscribed, SubscriptionChangeReason.Subscribe, operatorUserId);
+                }
+            }
+        }
+
+        /// <summary>
+        /// What moving the remaining days from the current resource to the target costs: whole years at the annual prices,
+        /// whole months (30 days) at the monthly prices, the other days at the daily prices (each price, when missing,
+        /// derived from the others); negative when the target is cheaper.
+        /// </summary>
+        public virtual Task<decimal> GetUpgradePriceAsync(Resource currentResource, Resource targetResource, int remainingDayCount)
+        {
+            static decimal Daily(Resource r) => r.DailyPrice ?? r.MonthlyPrice / 30 ?? r.AnnualPrice / 365 ?? 0;
+            static decimal Monthly(Resource r) => r.MonthlyPrice ?? Daily(r) * 30;
+            static decimal Annual(Resource r) => r.AnnualPrice ?? Monthly(r) * 12;
+
+            var years = remainingDayCount / 365;
+            var months = remainingDayCount % 365 / 30;
+            var days = remainingDayCount % 365 % 30;
+            var price = years * (Annual(targetResource) - Annual(currentResource)) +
+                        months * (Monthly(targetResource) - Monthly(currentResource)) +
+                        days * (Daily(targetResource) - Daily(currentResource));
+            return Task.FromResult(Math.Round(price, 2, MidpointRounding.AwayFromZero));
         }
     }
 }
