@@ -1,5 +1,6 @@
 // Stand-in for ABP's core (Volo.Abp, Volo.Abp.Core): exceptions, remote-service attribute, LINQ helpers,
-// clock, GUIDs, threading and multi-tenancy markers. Written from this program's calls only.
+// collection helpers, clock, GUIDs, threading and multi-tenancy markers; Volo.Abp.Validation.StringValues (imported only).
+// Written from this program's calls only.
 using System;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
@@ -103,6 +104,22 @@ namespace System.Collections.Generic
             return condition ? source.Where(predicate) : source;
         }
     }
+
+    public static class AbpCollectionExtensions
+    {
+        public static bool AddIfNotContains<T>(this ICollection<T> source, T item)
+        {
+            if (source.Contains(item)) return false;
+            source.Add(item);
+            return true;
+        }
+    }
+}
+
+namespace Volo.Abp.Validation.StringValues
+{
+    /// <summary>Only the namespace is imported (by the item SMS sender).</summary>
+    public interface IStringValueType { }
 }
 
 namespace Volo.Abp.Timing
