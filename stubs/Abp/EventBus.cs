@@ -1,8 +1,10 @@
 // Stand-in for ABP's distributed event bus (Volo.Abp.EventBus): PublishAsync hands the event to every
-// registered IDistributedEventHandler<TEvent>, in process. Volo.Abp.EventBus.Local: only its namespace is imported.
+// registered IDistributedEventHandler<TEvent>, in process: when the unit of work it is published in completes
+// (as ABP does by default), or at once outside a unit of work. Volo.Abp.EventBus.Local: only its namespace is imported.
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp.DependencyInjection;
+using Volo.Abp.Uow;
 
 namespace Volo.Abp.EventBus
 {
@@ -33,7 +35,18 @@ namespace Volo.Abp.EventBus.Distributed
             _serviceProvider = serviceProvider;
         }
 
-        public async Task PublishAsync<TEvent>(TEvent eventData, bool onUnitOfWorkComplete = true, bool useOutbox = true) where TEvent : class
+        public Task PublishAsync<TEvent>(TEvent eventData, bool onUnitOfWorkComplete = true, bool useOutbox = true) where TEvent : class
+        {
+            var unitOfWork = _serviceProvider.GetRequiredService<IUnitOfWorkManager>().Current;
+            if (onUnitOfWorkComplete && unitOfWork != null)
+            {
+                unitOfWork.OnCompleted(() => TriggerHandlersAsync(eventData));
+                return Task.CompletedTask;
+            }
+            return TriggerHandlersAsync(eventData);
+        }
+
+        private async Task TriggerHandlersAsync<TEvent>(TEvent eventData) where TEvent : class
         {
             foreach (var handler in _serviceProvider.GetServices<IDistributedEventHandler<TEvent>>())
             {
