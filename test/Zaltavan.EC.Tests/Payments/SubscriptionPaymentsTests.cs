@@ -32,13 +32,6 @@ using Status = Zaltavan.EC.Payments.SubscriptionPaymentStatus;
 
 namespace Zaltavan.EC.Tests.Payments
 {
-    public class RecordedSubscriptionEvents : IDistributedEventHandler<SubscriptionCreatedEto>, IDistributedEventHandler<SubscriptionExtendedEto>, ISingletonDependency
-    {
-        public List<object> Events { get; } = new();
-        public Task HandleEventAsync(SubscriptionCreatedEto e) { Events.Add(e); return Task.CompletedTask; }
-        public Task HandleEventAsync(SubscriptionExtendedEto e) { Events.Add(e); return Task.CompletedTask; }
-    }
-
     public class SubscriptionPaymentsTests : ECTestBase
     {
         private IdentityUser _user = null!, _admin = null!;
@@ -46,7 +39,7 @@ namespace Zaltavan.EC.Tests.Payments
         private Subscription _sub = null!;
         private ISubscriptionPaymentsAppService Orders => Get<ISubscriptionPaymentsAppService>();
         private IPaymentsAppService Payments => Get<IPaymentsAppService>();
-        private List<object> Events => RootServices.GetRequiredService<RecordedSubscriptionEvents>().Events;
+        private List<object> Events => RootServices.GetRequiredService<EventRecorder>().Events;
         private static DateTime Utc(int y, int m, int d) => new DateTime(y, m, d).ToUniversalTime();
 
         /// <summary>Signs in, gives the calls a session as the session middleware does, seeds a subscriber of "Basic".</summary>

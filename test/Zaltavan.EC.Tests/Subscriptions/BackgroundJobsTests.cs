@@ -26,20 +26,6 @@ using Zaltavan.School.Students;
 namespace Zaltavan.EC.Tests.Subscriptions
 {
     /// <summary>Records the events the jobs publish; registered by convention, as the program registers its handlers.</summary>
-    public class EventRecorder : ISingletonDependency,
-        IDistributedEventHandler<SubscriptionExpiredEto>, IDistributedEventHandler<SubscriptionAssignedToAnotherResourceEto>,
-        IDistributedEventHandler<SubscriptionWillExpireEto>, IDistributedEventHandler<UserNotSubscribedResourceTypeEto>,
-        IDistributedEventHandler<SubscriptionPaymentTotalInsufficientEto>
-    {
-        public List<object> Events { get; } = new();
-        private Task Add(object e) { lock (Events) Events.Add(e); return Task.CompletedTask; }
-        public Task HandleEventAsync(SubscriptionExpiredEto e) => Add(e);
-        public Task HandleEventAsync(SubscriptionAssignedToAnotherResourceEto e) => Add(e);
-        public Task HandleEventAsync(SubscriptionWillExpireEto e) => Add(e);
-        public Task HandleEventAsync(UserNotSubscribedResourceTypeEto e) => Add(e);
-        public Task HandleEventAsync(SubscriptionPaymentTotalInsufficientEto e) => Add(e);
-    }
-
     public class BackgroundJobsTests : ECTestBase
     {
         public BackgroundJobsTests() : base(new() { ["Settings:EC.Subscription.SubscriptionExpireNotifyDayCount"] = "3" })

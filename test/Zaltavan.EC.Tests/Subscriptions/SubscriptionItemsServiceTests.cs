@@ -19,13 +19,6 @@ using St = Zaltavan.EC.Subscriptions.SubscriptionItemStatus;
 
 namespace Zaltavan.EC.Tests.Subscriptions
 {
-    public class RecordedItemEvents : IDistributedEventHandler<SubscriptionItemConsumedEto>, IDistributedEventHandler<SubscriptionItemUndoConsumeEto>, ISingletonDependency
-    {
-        public List<object> Events { get; } = new();
-        public Task HandleEventAsync(SubscriptionItemConsumedEto e) { Events.Add(e); return Task.CompletedTask; }
-        public Task HandleEventAsync(SubscriptionItemUndoConsumeEto e) { Events.Add(e); return Task.CompletedTask; }
-    }
-
     public class SubscriptionItemsServiceTests : ECTestBase
     {
         private static readonly string[] Grants = { "EC.SubscriptionItems", "EC.SubscriptionItems.Create", "EC.SubscriptionItems.Edit", "EC.SubscriptionItems.Delete" };
@@ -197,7 +190,7 @@ namespace Zaltavan.EC.Tests.Subscriptions
             var piano = Seed(new Resource { TenantId = TenantId, Name = "Piano", DisplayName = "Piano lessons", Price = 400, PriceAllowedResourceQuantity = 4, MeasureUnitId = unit.Id });
             var card = SeedSubscription("piano", admin.Id, piano, SubscriptionType.Session, 4);
             await Batch(card, SeedPayment(card, 400, sessions: 4).Id);
-            var events = Get<RecordedItemEvents>().Events;
+            var events = Get<EventRecorder>().Events;
 
             var next = await Service.GetConsumingSubscriptionItemAsync(card.Id);
             var at = new DateTime(2026, 5, 1, 9, 0, 0, DateTimeKind.Utc);
