@@ -14,11 +14,18 @@ namespace Zaltavan.EC.Subscriptions
     {
         protected ISubscriptionRepository _subscriptionRepository;
         protected ISubscriptionChangeRepository _subscriptionChangeRepository;
+        protected IResourceRepository _resourceRepository;
+        protected IResourceTypeRepository _resourceTypeRepository;
+        protected IRepository<IdentityUser, Guid> _appUserRepository;
 
-        public SubscriptionManager(ISubscriptionRepository subscriptionRepository, ISubscriptionChangeRepository subscriptionChangeRepository)
+        public SubscriptionManager(ISubscriptionRepository subscriptionRepository, ISubscriptionChangeRepository subscriptionChangeRepository,
+            IResourceRepository resourceRepository, IResourceTypeRepository resourceTypeRepository, IRepository<IdentityUser, Guid> appUserRepository)
         {
             _subscriptionRepository = subscriptionRepository;
             _subscriptionChangeRepository = subscriptionChangeRepository;
+            _resourceRepository = resourceRepository;
+            _resourceTypeRepository = resourceTypeRepository;
+            _appUserRepository = appUserRepository;
         }
 
         /// <summary>
@@ -33,7 +40,7 @@ namespace Zaltavan.EC.Subscriptions
             }
 
             var expiringResource = resource.ExpiringResourceId.HasValue && resource.ExpiringResourceId != resource.Id
-                ? await LazyServiceProvider.LazyGetRequiredService<IResourceRepository>().FindAsync(resource.ExpiringResourceId.Value)
+                ? await _resourceRepository.FindAsync(resource.ExpiringResourceId.Value)
                 : null;
             if (expiringResource == null)
             {
@@ -44,7 +51,7 @@ namespace Zaltavan.EC.Subscriptions
                 return EndSubscriptionResult.Success;
             }
 
-            var user = await LazyServiceProvider.LazyGetRequiredService<IRepository<IdentityUser, Guid>>().FindAsync(subscription.AppUserId);
+            var user = await _appUserRepository.FindAsync(subscription.AppUserId);
             subscription.ResourceId = expiringResource.Id;
             subscription.ResourceTypeId = expiringResource.ResourceTypeId;
             subscription.SubscriptionType = expiringResource.SubscriptionType;
@@ -66,10 +73,10 @@ namespace Zaltavan.EC.Subscriptions
             {
                 var subscribedResourceTypeIds =
                     from s in await _subscriptionRepository.GetQueryableAsync()
-                    join r in await LazyServiceProvider.LazyGetRequiredService<IResourceRepository>().GetQueryableAsync() on s.ResourceId equals r.Id
+                    join r in await _resourceRepository.GetQueryableAsync() on s.ResourceId equals r.Id
                     where s.AppUserId == appUserId && s.IsActive
                     select r.ResourceTypeId;
-                return await AsyncExecuter.ToListAsync((await LazyServiceProvider.LazyGetRequiredService<IResourceTypeRepository>().GetQueryableAsync())
+                return await AsyncExecuter.ToListAsync((await _resourceTypeRepository.GetQueryableAsync())
                     .Where(t => t.IsMustBeSubscribed && !subscribedResourceTypeIds.Contains(t.Id))
                     .OrderBy(t => t.DisplayOrder));
             }
@@ -122,7 +129,7 @@ namespace Zaltavan.EC.Subscriptions
                 if (isResourceChanged)
                 {
                     subscription.ResourceId = resourceId;
-                    subscription.ResourceTypeId = (await LazyServiceProvider.LazyGetRequiredService<IRepository<Resource, Guid>>().GetAsync(resourceId)).ResourceTypeId;
+                    subscription.ResourceTypeId = (await _resourceRepository.GetAsync(resourceId)).ResourceTypeId;
                 }
 
                 if (resourcePaymentType is ResourcePaymentType.New or ResourcePaymentType.BuyNow)
