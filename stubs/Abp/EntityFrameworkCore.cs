@@ -11,6 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Newtonsoft.Json;
@@ -281,11 +282,6 @@ namespace Volo.Abp.EntityFrameworkCore
                 modified.LastModifierId = userId;
             }
         }
-    }
-
-    public class ValueConverter<TModel, TProvider> : Microsoft.EntityFrameworkCore.Storage.ValueConversion.ValueConverter<TModel, TProvider>
-    {
-        public ValueConverter(Expression<Func<TModel, TProvider>> to, Expression<Func<TProvider, TModel>> from) : base(to, from) { }
     }
 }
 
