@@ -95,8 +95,8 @@ namespace Zaltavan.EC.Subscriptions
         /// <summary>
         /// Sets the item's state. Consumed: the times default to the item's own (or the consumed time), the consumed amount is the
         /// amount (the price for an item standing in for another day), and the item is no longer refundable. Leaving Consumed clears
-        /// the consumption. For session subscriptions each move into or out of Consumed takes one from or gives one back to the
-        /// subscription's remaining count. Refunded, voided and canceled items cannot be consumed.
+        /// the consumption. Refunded, voided and canceled items cannot be consumed. The remaining count of a session subscription
+        /// follows the consumed and undone events (SubscriptionRemainingCountUpdater).
         /// </summary>
         public virtual async Task<SubscriptionItem> ConsumeAsync(
             Guid id, SubscriptionItemStatus state, SubscriptionConsumingMode consumingMode, bool isAllDayEvent, string? location,

@@ -159,7 +159,7 @@ namespace Zaltavan.EC.Tests.Notifications
             Assert.Equal(ToAll("SubscriptionItem.ConsumedNotifyToSubscriber{0}_ByTimes", "Parents", $"Zhang San, Piano, {when}, 1lesson, 3lesson"), Sms());
             await service.UndoConsumeAsync(lesson.Id, new() { SubscriptionItemId = lesson.Id, Remark = "absent", IsSendSms = true });
             var undone = Sms();
-            Assert.Equal(($"+8613700000000 SubscriptionItem.UndoConsumeNotifyToSubscriber_ByTimes: Zhang San, Piano, lesson, {when}, absent, 1lesson, lesson, 5lesson", 3), (undone[0], undone.Count));
+            Assert.Equal(($"+8613700000000 SubscriptionItem.UndoConsumeNotifyToSubscriber_ByTimes: Zhang San, Piano, lesson, {when}, absent, 1lesson, lesson, 4lesson", 3), (undone[0], undone.Count));
 
             var day = Item(gym, SubscriptionType.FixedDuration, at.Date);
             await service.ConsumeAsync(day.Id, new() { State = St.Consumed, ConsumingMode = Mode.AllDay, ConsumedDateTime = at, IsSendSms = true });

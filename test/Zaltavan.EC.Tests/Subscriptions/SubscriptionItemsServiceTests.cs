@@ -205,6 +205,8 @@ namespace Zaltavan.EC.Tests.Subscriptions
             var done = Assert.IsType<SubscriptionItemConsumedEto>(Assert.Single(events));
             Assert.Equal(("Piano lessons", "lesson", at, at.AddHours(1), "Room 1", 1, 3), (done.ResourceName, done.MeasureUnit, done.StartTime, done.EndTime, done.Location, done.ConsumedCount, done.RemainingCount));
             Assert.NotEqual(next.Id, (await Service.GetConsumingSubscriptionItemAsync(card.Id)).Id);
+            async Task<int?> Remaining() => (await Get<ISubscriptionRepository>().GetAsync(card.Id)).RemainingCount;
+            Assert.Equal(3, await Remaining());
 
             await Assert.ThrowsAsync<UserFriendlyException>(() => Service.UndoConsumeAsync(next.Id, new SubscriptionItemUndoConsumeDto()));
             var undone = await Service.UndoConsumeAsync(next.Id, new SubscriptionItemUndoConsumeDto { SubscriptionItemId = next.Id, Remark = "wrong student" });
@@ -212,11 +214,12 @@ namespace Zaltavan.EC.Tests.Subscriptions
             var change = Assert.Single(await Get<ISubscriptionItemChangeRepository>().GetListAsync());
             Assert.Equal((next.Id, SubscriptionItemChangeReason.UndoConsumed, "wrong student"), (change.SubscriptionItemId, change.ChangeReason, change.Remark));
             var back = Assert.IsType<SubscriptionItemUndoConsumeEto>(events[1]);
-            Assert.Equal((at, "wrong student", St.Pending), (back.ConsumedDateTime, back.Remark, back.State));
+            Assert.Equal((at, "wrong student", St.Pending, 4), (back.ConsumedDateTime, back.Remark, back.State, back.RemainingCount));
+            Assert.Equal(4, await Remaining());
 
             var ids = (await Items(card)).Select(i => i.Id.ToString()).ToList();
-            await Service.BulkConsumeAsync(new SubscriptionItemBulkConsumeDto { Ids = ids.Take(2).ToList(), State = St.Consumed, ConsumingMode = Mode.Session });
-            Assert.Equal(4, events.Count);
+            Assert.Equal(2, await Service.BulkConsumeAsync(new SubscriptionItemBulkConsumeDto { Ids = ids.Take(2).ToList(), State = St.Consumed, ConsumingMode = Mode.Session }));
+            Assert.Equal((4, 2), (events.Count, await Remaining()));
             Assert.Equal(2, (await Items(card)).Count(i => i.State == St.Consumed && i.IsAllDayEvent && i.StartTime != null));
         }
 
@@ -238,11 +241,13 @@ namespace Zaltavan.EC.Tests.Subscriptions
             Assert.Equal((null, null, "Room 2"), (item.ConsumedDateTime, item.ConsumedAmount, item.Location));
 
             var days = SeedSubscription("days", admin.Id, gym);
+            var othersDay = SeedItem(SeedSubscription("other days", admin.Id, gym), "other's day", St.Pending, 120, 120, D(2030, 1, 5));
             var moved = SeedItem(days, "moved", St.Pending, 120, 120, D(2030, 1, 5));
             var replacement = SeedItem(days, "replacement", St.Pending, 0, 120, D(2030, 2, 1), D(2030, 1, 5));
             var consumed = await Service.ConsumeAsync(replacement.Id, new SubscriptionItemConsumeDto { State = St.Consumed, ConsumingMode = Mode.AllDay });
             Assert.Equal((120m, D(2030, 2, 1)), (consumed.ConsumedAmount!.Value, consumed.StartTime!.Value));
             Assert.Equal((St.Canceled, null), ((await Service.GetAsync(moved.Id)).State, (await Service.GetAsync(moved.Id)).Amount));
+            Assert.Equal(St.Pending, (await Service.GetAsync(othersDay.Id)).State);
         }
 
         [Fact]

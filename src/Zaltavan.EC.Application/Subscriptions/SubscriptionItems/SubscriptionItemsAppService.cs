@@ -1347,7 +1347,7 @@ namespace Zaltavan.EC.Subscriptions
             {
                 if (subscriptionItem.NegativeBelongDate != null)
                 {
-                    var relatedSubscriptionItem = await AsyncExecuter.FirstOrDefaultAsync((await _subscriptionItemRepository.GetQueryableAsync()).Where(x => x.BelongDate == subscriptionItem.NegativeBelongDate));
+                    var relatedSubscriptionItem = await AsyncExecuter.FirstOrDefaultAsync((await _subscriptionItemRepository.GetQueryableAsync()).Where(x => x.SubscriptionId == subscriptionItem.SubscriptionId && x.BelongDate == subscriptionItem.NegativeBelongDate));
                     if (relatedSubscriptionItem != null)
                     {
                         relatedSubscriptionItem.State = SubscriptionItemStatus.Canceled;
@@ -1471,7 +1471,7 @@ namespace Zaltavan.EC.Subscriptions
                     {
                         if (subscriptionItem.NegativeBelongDate != null)
                         {
-                            var relatedSubscriptionItem = await AsyncExecuter.FirstOrDefaultAsync((await _subscriptionItemRepository.GetQueryableAsync()).Where(x => x.BelongDate == subscriptionItem.NegativeBelongDate));
+                            var relatedSubscriptionItem = await AsyncExecuter.FirstOrDefaultAsync((await _subscriptionItemRepository.GetQueryableAsync()).Where(x => x.SubscriptionId == subscriptionItem.SubscriptionId && x.BelongDate == subscriptionItem.NegativeBelongDate));
                             if (relatedSubscriptionItem != null)
                             {
                                 relatedSubscriptionItem.State = SubscriptionItemStatus.Canceled;
@@ -1574,6 +1574,8 @@ namespace Zaltavan.EC.Subscriptions
                 }
 
                 await _subscriptionItemObserverRepository.InsertManyAsync(subscriptionItemObservers);
+
+                consumedCount = input.Ids.Count;
             }
 
             return consumedCount;
