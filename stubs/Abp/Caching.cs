@@ -1,10 +1,11 @@
 // Stand-in for ABP's typed distributed cache (Volo.Abp.Caching) over ASP.NET Core's IDistributedCache
-// (memory): items are stored as JSON under "<item type>:<key>".
+// (memory): items are stored as JSON under "t:<current tenant>,<item type>:<key>", so that each tenant has its own items.
 using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Caching.Distributed;
 using Newtonsoft.Json;
+using Volo.Abp.MultiTenancy;
 
 namespace Volo.Abp.Caching
 {
@@ -22,13 +23,15 @@ namespace Volo.Abp.Caching
     public class DistributedCache<TCacheItem, TCacheKey> : IDistributedCache<TCacheItem, TCacheKey> where TCacheItem : class
     {
         private readonly IDistributedCache _cache;
+        private readonly ICurrentTenant _currentTenant;
 
-        public DistributedCache(IDistributedCache cache)
+        public DistributedCache(IDistributedCache cache, ICurrentTenant currentTenant)
         {
             _cache = cache;
+            _currentTenant = currentTenant;
         }
 
-        private static string Key(TCacheKey key) => $"{typeof(TCacheItem).FullName}:{key}";
+        private string Key(TCacheKey key) => $"t:{_currentTenant.Id},{typeof(TCacheItem).FullName}:{key}";
 
         public async Task<TCacheItem?> GetAsync(TCacheKey key, bool? hideErrors = null, bool considerUow = false, CancellationToken token = default)
         {
@@ -49,6 +52,6 @@ namespace Volo.Abp.Caching
 
     public class DistributedCache<TCacheItem> : DistributedCache<TCacheItem, string>, IDistributedCache<TCacheItem> where TCacheItem : class
     {
-        public DistributedCache(IDistributedCache cache) : base(cache) { }
+        public DistributedCache(IDistributedCache cache, ICurrentTenant currentTenant) : base(cache, currentTenant) { }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for ABP's core (Volo.Abp, Volo.Abp.Core): exceptions, remote-service attribute, LINQ helpers,
-// collection helpers, clock, GUIDs, threading and multi-tenancy markers; Volo.Abp.Validation.StringValues (imported only).
+// collection helpers, clock, GUIDs, threading and multi-tenancy markers, data filters; Volo.Abp.Validation.StringValues (imported only).
 // Written from this program's calls only.
 using System;
 using System.Linq.Expressions;
@@ -166,6 +166,30 @@ namespace Volo.Abp.Threading
 namespace Volo.Abp.Data
 {
     using System.Collections.Generic;
+    using System.Collections.Immutable;
+    using System.Threading;
+    using Volo.Abp.Security.Claims;
+
+    public interface IDataFilter
+    {
+        IDisposable Disable<TFilter>() where TFilter : class;
+        bool IsEnabled<TFilter>() where TFilter : class;
+    }
+
+    /// <summary>Filters are on unless disabled; a Disable holds for the calls made inside it, until it is disposed.</summary>
+    public class DataFilter : IDataFilter, ISingletonDependency
+    {
+        private readonly AsyncLocal<ImmutableHashSet<Type>?> _disabled = new();
+
+        public IDisposable Disable<TFilter>() where TFilter : class
+        {
+            var parent = _disabled.Value;
+            _disabled.Value = (parent ?? ImmutableHashSet<Type>.Empty).Add(typeof(TFilter));
+            return new DisposeAction(() => _disabled.Value = parent);
+        }
+
+        public bool IsEnabled<TFilter>() where TFilter : class => _disabled.Value?.Contains(typeof(TFilter)) != true;
+    }
 
     public class ExtraPropertyDictionary : Dictionary<string, object?>
     {

@@ -1,6 +1,6 @@
 // Stand-in for ABP's EF Core integration and unit of work (Volo.Abp.EntityFrameworkCore, Volo.Abp.Uow):
-// one DbContext per DI scope, global filters for ISoftDelete and IMultiTenant (the current tenant is read
-// on every query), audit fields and soft delete on save, and a unit of work that saves the scope's
+// one DbContext per DI scope, global filters for ISoftDelete (unless IDataFilter disables it) and IMultiTenant
+// (the current tenant and the data filter are read on every query), audit fields and soft delete on save, and a unit of work that saves the scope's
 // DbContext on completion and then runs its OnCompleted handlers.
 using System;
 using System.Collections.Generic;
@@ -152,6 +152,8 @@ namespace Volo.Abp.EntityFrameworkCore
 
         protected Guid? CurrentTenantId => ServiceProvider?.GetService<ICurrentTenant>()?.Id;
 
+        protected bool IsSoftDeleteFilterEnabled => ServiceProvider?.GetService<IDataFilter>()?.IsEnabled<ISoftDelete>() ?? true;
+
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
             base.OnModelCreating(modelBuilder);
@@ -185,7 +187,7 @@ namespace Volo.Abp.EntityFrameworkCore
             Expression<Func<TEntity, bool>>? filter = null;
             if (typeof(ISoftDelete).IsAssignableFrom(typeof(TEntity)))
             {
-                filter = e => !EF.Property<bool>(e, nameof(ISoftDelete.IsDeleted));
+                filter = e => !IsSoftDeleteFilterEnabled || !EF.Property<bool>(e, nameof(ISoftDelete.IsDeleted));
             }
             if (typeof(IMultiTenant).IsAssignableFrom(typeof(TEntity)))
             {

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
+using Volo.Abp;
+using Volo.Abp.Data;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Domain.Services;
 using Volo.Abp.Settings;
@@ -188,10 +190,14 @@ namespace Zaltavan.EC.Payments
 
         protected static decimal Round(decimal value) => Math.Round(value, 4, MidpointRounding.AwayFromZero);
 
-        /// <summary>The next payment number of the tenant: the local day (yyyyMMdd) and a 4-digit sequence within the day.</summary>
+        /// <summary>
+        /// The next payment number of the tenant: the local day (yyyyMMdd) and a 4-digit sequence within the day. Deleted orders
+        /// keep their numbers, so that no number is given twice.
+        /// </summary>
         public virtual async Task<string> GetNewSerialNumberAsync(Guid? tenantId)
         {
             using (CurrentTenant.Change(tenantId))
+            using (LazyServiceProvider.LazyGetRequiredService<IDataFilter>().Disable<ISoftDelete>())
             {
                 var prefix = Clock.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
                 var numbers = await AsyncExecuter.ToListAsync((await _subscriptionPaymentRepository.GetQueryableAsync())

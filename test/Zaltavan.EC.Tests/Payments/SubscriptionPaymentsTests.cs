@@ -18,6 +18,7 @@ using Volo.Abp.Domain.Entities;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.Identity;
+using Volo.Abp.MultiTenancy;
 using Xunit;
 using Zaltavan.EC.Payments;
 using Zaltavan.EC.Resources;
@@ -165,6 +166,8 @@ namespace Zaltavan.EC.Tests.Payments
             var upgrade = await Orders.CreateAsync(Order(RPT.Upgrade, PPT.MonthlyPrice, x => x.ResourceId = _premium.Id));
             Assert.Equal(days / 365 * 3000 + days % 365 / 30 * 300 + days % 365 % 30 * 20, upgrade.Amount);
             Assert.EndsWith("0004", upgrade.Number);
+            await Orders.DeleteAsync(upgrade.Id);
+            Assert.EndsWith("0005", (await Orders.CreateAsync(Order(RPT.Extend, PPT.DailyPrice, x => x.DailyCount = 1))).Number);
 
             await Assert.ThrowsAsync<UserFriendlyException>(() => Orders.CreateAsync(Order(RPT.New, PPT.DailyPrice, x => x.SubscriptionId = Guid.Empty)));
             await Assert.ThrowsAsync<UserFriendlyException>(() => Orders.CreateAsync(Order(RPT.New, PPT.DailyPrice, x =>
@@ -257,6 +260,10 @@ namespace Zaltavan.EC.Tests.Payments
             var row = Assert.Single(file.GetStream().Query(useHeaderRow: true).Cast<IDictionary<string, object>>());
             Assert.Equal(("ZhangSan-Basic", "zs", 3000d), (row["Subscription"], row["AppUser"], Convert.ToDouble(row["Amount"])));
             await Assert.ThrowsAsync<AbpAuthorizationException>(() => Orders.GetListAsExcelFileAsync(new SubscriptionPaymentExcelDownloadDto { DownloadToken = "bad" }));
+            using (Get<ICurrentTenant>().Change(OtherTenantId))
+            {
+                await Assert.ThrowsAsync<AbpAuthorizationException>(() => Orders.GetListAsExcelFileAsync(new SubscriptionPaymentExcelDownloadDto { DownloadToken = token }));
+            }
             Login("nobody", TenantId);
             await Assert.ThrowsAsync<AbpAuthorizationException>(() => Orders.GetDownloadTokenAsync());
         }
