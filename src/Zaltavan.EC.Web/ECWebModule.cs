@@ -25,13 +25,16 @@ namespace Zaltavan.EC.Web
         {
             var app = context.GetApplicationBuilder();
             var configuration = context.ServiceProvider.GetRequiredService<IConfiguration>();
-            var defaultCulture = configuration[$"Settings:{LocalizationSettingNames.DefaultLanguage}"] ?? "en";
+            // "culture;uiCulture", as the SMS senders read it; a single name stands for both.
+            var defaultLanguage = (configuration[$"Settings:{LocalizationSettingNames.DefaultLanguage}"] ?? "en").Split(';');
+            var defaultCulture = defaultLanguage[0];
+            var defaultUICulture = defaultLanguage.Length > 1 ? defaultLanguage[1] : defaultCulture;
 
             app.UseRequestLocalization(new RequestLocalizationOptions
             {
-                DefaultRequestCulture = new RequestCulture(defaultCulture),
+                DefaultRequestCulture = new RequestCulture(defaultCulture, defaultUICulture),
                 SupportedCultures = new[] { new CultureInfo(defaultCulture) },
-                SupportedUICultures = new[] { new CultureInfo(defaultCulture) }
+                SupportedUICultures = new[] { new CultureInfo(defaultUICulture) }
             });
             app.UseRouting();
             app.UseSession();
