@@ -1,7 +1,7 @@
 // Stand-in for ABP's EF Core integration and unit of work (Volo.Abp.EntityFrameworkCore, Volo.Abp.Uow):
 // one DbContext per DI scope, global filters for ISoftDelete (unless IDataFilter disables it) and IMultiTenant
-// (the current tenant and the data filter are read on every query), audit fields and soft delete on save, and a unit of work that saves the scope's
-// DbContext on completion and then runs its OnCompleted handlers.
+// (the current tenant and the data filter are read on every query), audit fields and soft delete on save, and a
+// unit of work that saves the scope's DbContext on completion and then runs its OnCompleted handlers.
 using System;
 using System.Collections.Generic;
 using System.Linq;
