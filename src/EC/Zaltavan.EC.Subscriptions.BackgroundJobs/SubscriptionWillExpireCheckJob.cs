@@ -139,7 +139,7 @@ namespace Zaltavan.EC.Subscriptions.BackgroundJobs
                         }
                         catch (Exception ex)
                         {   
-                            _logger.LogError(ex.Message, ex);
+                            _logger.LogError(ex, ex.Message);
                         }
                     }
                 }

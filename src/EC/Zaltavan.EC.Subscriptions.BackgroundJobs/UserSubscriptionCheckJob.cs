@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
@@ -91,21 +92,27 @@ namespace Zaltavan.EC.Subscriptions.BackgroundJobs
                 {
                     var onGoingGrade = await _gradeAppService.GetOnGoingGradeAsync(args.TenantId);
                     var gradeId = onGoingGrade?.Id;
-                    var students = (await _studentsAppService.GetListAsync(
-                        new GetStudentsInput()
-                        {
-                            IsActive = true,
-                            GradeId = gradeId,
-                            SkipCount = 0,
-                            MaxResultCount = LimitedResultRequestDto.MaxMaxResultCount
-                        }))
-                        .Items;
+                    var students = new List<StudentWithNavigationPropertiesDto>();
+                    PagedResultDto<StudentWithNavigationPropertiesDto> page;
+                    do
+                    {
+                        page = await _studentsAppService.GetListAsync(
+                            new GetStudentsInput()
+                            {
+                                IsActive = true,
+                                GradeId = gradeId,
+                                SkipCount = students.Count,
+                                MaxResultCount = LimitedResultRequestDto.MaxMaxResultCount
+                            });
+                        students.AddRange(page.Items);
+                    }
+                    while (page.Items.Count > 0 && students.Count < page.TotalCount);
 
                     foreach (var item in students)
                     {
                         if (item.Student.AppUserId != null)
                         {
-                            var user = await _appUserRepository.GetAsync(item.Student.AppUserId.Value);
+                            var user = await _appUserRepository.FindAsync(item.Student.AppUserId.Value);
                             var resourceTypes = await _subscriptionManager.GetUserNotSubscribedResourceTypesAsync(args.TenantId, item.Student.AppUserId.Value);
 
                             if (resourceTypes.Count > 0)

@@ -212,7 +212,7 @@ namespace Zaltavan.EC.Payments
                 }
             }
 
-            var cultureName = $"{CultureInfo.CurrentCulture.Parent}-{RegionInfo.CurrentRegion}";
+            var cultureName = CultureInfo.CreateSpecificCulture(CultureInfo.CurrentCulture.Name).Name;
             var currentCultureInfo = new CultureInfo(cultureName);
             var subscriptionCumulativePaymentAmount = await _subscriptionPaymentManager.GetSubscriptionCumulativePaymentAmountAsync(result.Subscription.TenantId, result.Subscription.Id);
             result.SubscriptionCumulativePaymentAmount = subscriptionCumulativePaymentAmount;
@@ -446,29 +446,29 @@ namespace Zaltavan.EC.Payments
                         break;
                     case SubscriptionChargingMode.Daily:
                         diffenentDayCount = (int)input.PaymentPeriodType * (input.DailyCount is not null ? input.DailyCount.Value : 1);
-                        resourceEndDateUtc = resourceBeginDateUtc.Value.AddDays(diffenentDayCount);
+                        resourceEndDateUtc = resourceBeginDateUtc?.AddDays(diffenentDayCount);
                         break;
                     case SubscriptionChargingMode.Weekly:
                         diffenentDayCount = (int)input.PaymentPeriodType * (input.WeeklyCount is not null ? input.WeeklyCount.Value : 1);
-                        resourceEndDateUtc = resourceBeginDateUtc.Value.AddDays(diffenentDayCount);
+                        resourceEndDateUtc = resourceBeginDateUtc?.AddDays(diffenentDayCount);
                         break;
                     case SubscriptionChargingMode.Monthly:
                         int monthCount = (int)input.PaymentPeriodType / 30;
                         if (monthCount > 0 && (int)input.PaymentPeriodType > 7)
                         {
-                            resourceEndDateUtc = resourceBeginDateUtc.Value.AddMonths(monthCount);
-                            diffenentDayCount = (resourceEndDateUtc - resourceBeginDateUtc).Value.TotalDays;
+                            resourceEndDateUtc = resourceBeginDateUtc?.AddMonths(monthCount);
+                            diffenentDayCount = (resourceEndDateUtc - resourceBeginDateUtc)?.TotalDays ?? 0;
                         }
                         else
                         {
                             diffenentDayCount = (int)input.PaymentPeriodType;
-                            resourceEndDateUtc = resourceBeginDateUtc.Value.AddDays(diffenentDayCount);
+                            resourceEndDateUtc = resourceBeginDateUtc?.AddDays(diffenentDayCount);
                         }
                         break;
                     case SubscriptionChargingMode.Yearly:
                         int yearCount = (int)input.PaymentPeriodType / 365;
-                        resourceEndDateUtc = resourceBeginDateUtc.Value.AddYears(yearCount);
-                        diffenentDayCount = (resourceEndDateUtc - resourceBeginDateUtc).Value.TotalDays;
+                        resourceEndDateUtc = resourceBeginDateUtc?.AddYears(yearCount);
+                        diffenentDayCount = (resourceEndDateUtc - resourceBeginDateUtc)?.TotalDays ?? 0;
                         break;
                     case SubscriptionChargingMode.Periodic:
                         diffenentDayCount = 0;
@@ -478,12 +478,12 @@ namespace Zaltavan.EC.Payments
                         }
                         if (diffenentDayCount > 0)
                         {
-                            resourceEndDateUtc = resourceBeginDateUtc.Value.AddDays(diffenentDayCount);
+                            resourceEndDateUtc = resourceBeginDateUtc?.AddDays(diffenentDayCount);
                         }
                         break;
                     default:
                         diffenentDayCount = (int)input.PaymentPeriodType;
-                        resourceEndDateUtc = resourceBeginDateUtc.Value.AddDays(diffenentDayCount);
+                        resourceEndDateUtc = resourceBeginDateUtc?.AddDays(diffenentDayCount);
                         break;
                 }
             }
@@ -620,7 +620,7 @@ namespace Zaltavan.EC.Payments
                 await _subscriptionPaymentRepository.UpdateAsync(subscriptionPayment, true);
                 if (subscriptionPayment.IsCompleted())
                 {
-                    _session.Set<ProcessPaymentRequest>("ManualPayPaymentInfo", null);
+                    _session.Set<ProcessPaymentRequest>("SubscriptionPaymentInfo", null);
                 }
 
                 isSuccess = true;
@@ -1038,6 +1038,10 @@ namespace Zaltavan.EC.Payments
                     {
                         processPaymentRequest.PaymentGuid = previousPaymentRequest.PaymentGuid;
                         processPaymentRequest.PaymentGuidGeneratedOnUtc = previousPaymentRequest.PaymentGuidGeneratedOnUtc;
+                    }
+                    else
+                    {
+                        processPaymentRequest.PaymentGuid = Guid.Empty;
                     }
                 }
             }

@@ -213,13 +213,13 @@ namespace Zaltavan.EC.Payments
         /// </summary>
         public virtual async Task<bool> IsMinimumPaymentPlacementIntervalValidAsync(Guid? tenantId, Guid appUserId)
         {
-            var interval = await LazyServiceProvider.LazyGetRequiredService<ISettingProvider>().GetAsync<int>("EC.Subscription.MinimumPaymentPlacementInterval");
-            if (interval <= 0)
-            {
-                return true;
-            }
             using (CurrentTenant.Change(tenantId))
             {
+                var interval = await LazyServiceProvider.LazyGetRequiredService<ISettingProvider>().GetAsync<int>("EC.Subscription.MinimumPaymentPlacementInterval");
+                if (interval <= 0)
+                {
+                    return true;
+                }
                 var last = await AsyncExecuter.FirstOrDefaultAsync((await _subscriptionPaymentRepository.GetQueryableAsync())
                     .Where(x => x.AppUserId == appUserId).OrderByDescending(x => x.CreationTime).Select(x => (DateTime?)x.CreationTime));
                 return last == null || (Clock.Now - last.Value).TotalSeconds >= interval;

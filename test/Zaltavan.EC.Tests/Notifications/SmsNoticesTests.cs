@@ -164,6 +164,8 @@ namespace Zaltavan.EC.Tests.Notifications
             var day = Item(gym, SubscriptionType.FixedDuration, at.Date);
             await service.ConsumeAsync(day.Id, new() { State = St.Consumed, ConsumingMode = Mode.AllDay, ConsumedDateTime = at, IsSendSms = true });
             Assert.Equal(ToAll("SubscriptionItem.ConsumedNotifyToSubscriber{0}", "Parents", $"Zhang San, Gym, {when}, 1 day(s), {at.Date.ToLocalTime():MM-dd HH:mm}, {at.Date.AddDays(1).AddSeconds(-1).ToLocalTime():MM-dd HH:mm}, 100.00"), Sms());
+            await service.UndoConsumeAsync(day.Id, new() { SubscriptionItemId = day.Id, Remark = "closed", IsSendSms = true });
+            Assert.Equal(ToAll("SubscriptionItem.UndoConsumeNotifyToSubscriber{0}", "Parents", $"Zhang San, Gym, {when}, closed, 100.00"), Sms());
             await service.ConsumeAsync(Item(gym, SubscriptionType.FixedDuration, at.Date).Id, new() { State = St.Consumed, ConsumingMode = Mode.AllDay });
             Assert.Empty(Sms());
         }

@@ -110,9 +110,7 @@ namespace Zaltavan.EC.Tests.Payments
             Assert.Equal((30, 270m), (items.Count, items.Sum(x => x.Amount!.Value)));
             var created = Assert.IsType<SubscriptionCreatedEto>(Assert.Single(Events));
             Assert.Equal(("Zhang San", "136", 270m, "Basic", true), (created.SubscriberFullName, Assert.Single(created.ContactPeoplePhoneNumbers), created.CostAmount, created.ResourceName, created.IsSendSms));
-            var request = Get<IHttpContextAccessor>().HttpContext!.Session.Get<ProcessPaymentRequest>("SubscriptionPaymentInfo")!;
-            Assert.Equal("FaceToFacePay", request.PaymentMethodSystemName);
-            Assert.NotEqual(Guid.Empty, request.PaymentGuid);
+            Assert.Null(Get<IHttpContextAccessor>().HttpContext!.Session.Get<ProcessPaymentRequest>("SubscriptionPaymentInfo"));
 
             await Assert.ThrowsAsync<AbpAuthorizationException>(() => Payments.CreateAsync(new CreatePaymentDto { SubscriptionPaymentIds = { order.Id } }));
             Assert.False(await Orders.ConfirmPaymentAsync(order.Id));
@@ -144,6 +142,8 @@ namespace Zaltavan.EC.Tests.Payments
             var detail = await Orders.GetWithNavigationPropertiesAsync(paid.Id);
             Assert.Equal(("Cash", "ZhangSan-Basic"), (detail.PaymentMethodName, detail.Subscription!.DisplayName));
             Assert.Equal(detail.SubscriptionCumulativePaymentAmount.ToString("C", CultureInfo.GetCultureInfo("en-US")), detail.SubscriptionCumulativePaymentAmountString);
+            CultureInfo.CurrentCulture = new CultureInfo("en");
+            Assert.Equal(detail.SubscriptionCumulativePaymentAmountString, (await Orders.GetWithNavigationPropertiesAsync(paid.Id)).SubscriptionCumulativePaymentAmountString);
             Assert.Equal("ZhangSan-Basic", Assert.Single((await Orders.GetSubscriptionLookupAsync(new LookupRequestDto { Filter = "Zhang" })).Items).DisplayName);
             Assert.Equal(_premium.Id, Assert.Single((await Orders.GetResourceLookupAsync(new LookupRequestDto { Filter = "Prem" })).Items).Id);
             Assert.Equal(_user.Id, Assert.Single((await Orders.GetAppUserLookupAsync(new LookupRequestDto { Filter = "zs" })).Items).Id);
@@ -210,6 +210,8 @@ namespace Zaltavan.EC.Tests.Payments
             var items = await ItemsAsync(_sub.Id);
             Assert.Equal((10, 45m, "card-10"), (items.Count, items[0].Price, items[0].Name));
             Assert.Equal(15, ((SubscriptionCreatedEto)Events[1]).Count);
+            var daily = await Orders.CreateAsync(Order(RPT.New, PPT.DailyPrice, x => { x.DailyCount = 2; x.SubscriptionCount = 2; }));
+            Assert.Equal((40m, (DateTime?)null, (DateTime?)null), (daily.Amount, daily.ResourceBeginDateUtc, daily.ResourceEndDateUtc));
 
             var manager = Get<ISubscriptionManager>();
             Assert.Equal(3400m, await manager.GetUpgradePriceAsync(_basic, _premium, 400));

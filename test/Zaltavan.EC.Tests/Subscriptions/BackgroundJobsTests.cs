@@ -7,6 +7,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Quartz;
 using Quartz.Impl.Matchers;
+using Volo.Abp.Application.Dtos;
 using Volo.Abp.BackgroundJobs;
 using Volo.Abp.BackgroundJobs.Quartz;
 using Volo.Abp.BackgroundWorkers.Quartz;
@@ -135,17 +136,18 @@ namespace Zaltavan.EC.Tests.Subscriptions
             var moved = Subscription(active, room, now.AddDays(-2));
             var noFollowUp = Subscription(inactive, bus, now.AddDays(-2));
             var running = Subscription(active, meals, now.AddDays(5));
+            var userGone = Subscription(Guid.NewGuid(), meals, now.AddDays(-5));
 
             await RunWorkerAsync<SubscriptionExpiredCheckCheckWorker, SubscriptionExpiredCheckJobArgs>();
 
-            var expired = Events<SubscriptionExpiredEto>().OrderBy(x => x.ResourceName).ToList();
-            Assert.Equal(new[] { ("Bus", false), ("Meals", true), ("Trip", false) }, expired.Select(x => (x.ResourceName!, x.IsSendSms)));
+            var expired = Events<SubscriptionExpiredEto>().OrderBy(x => x.ResourceName).ThenBy(x => x.IsSendSms).ToList();
+            Assert.Equal(new[] { ("Bus", false), ("Meals", false), ("Meals", true), ("Trip", false) }, expired.Select(x => (x.ResourceName!, x.IsSendSms)));
             Assert.Equal((ended.Id, "San", "S-San", "ZhangSan", ended.SubscriptionEndDateUtc!.Value.ToLocalTime()),
-                (expired[1].SubscriptionId, expired[1].StudentName, expired[1].StudentNumber, expired[1].UserName, expired[1].ExpiringDateTime));
+                (expired[2].SubscriptionId, expired[2].StudentName, expired[2].StudentNumber, expired[2].UserName, expired[2].ExpiringDateTime));
             var assigned = Assert.Single(Events<SubscriptionAssignedToAnotherResourceEto>());
             Assert.Equal(("Room", "San", true), (assigned.ResourceName, assigned.StudentName, assigned.IsSendSms));
 
-            foreach (var id in new[] { ended.Id, oneTime.Id, noFollowUp.Id })
+            foreach (var id in new[] { ended.Id, oneTime.Id, noFollowUp.Id, userGone.Id })
             {
                 Assert.Equal((SubscriptionStatus.Expired, false), (Read<Subscription>(id).State, Read<Subscription>(id).IsActive));
             }
@@ -158,7 +160,7 @@ namespace Zaltavan.EC.Tests.Subscriptions
                 var changes = scope.ServiceProvider.GetRequiredService<ECDbContext>().SubscriptionChanges.IgnoreQueryFilters().ToList();
                 Assert.Equal(SubscriptionChangeReason.Expire, changes.Single(x => x.SubscriptionId == ended.Id).ChangeReason);
                 Assert.Equal(SubscriptionChangeReason.AssignToAnotherResource, changes.Single(x => x.SubscriptionId == moved.Id).ChangeReason);
-                Assert.Equal(4, changes.Count);
+                Assert.Equal(5, changes.Count);
             }
 
             var manager = Get<ISubscriptionManager>();
@@ -221,6 +223,16 @@ namespace Zaltavan.EC.Tests.Subscriptions
             Get<EventRecorder>().Events.Clear();
             await RunWorkerAsync<UserSubscriptionCheckWorker, UserSubscriptionCheckJobArgs>();
             Assert.Equal(new[] { "Qi", "Qi", "San", "Si", "Si" }, Events<UserNotSubscribedResourceTypeEto>().Select(x => x.StudentName).OrderBy(x => x));
+
+            // Students past the first page, and one whose user is gone, are checked too.
+            for (var i = 0; i < LimitedResultRequestDto.MaxMaxResultCount; i++)
+            {
+                Student($"Z{i:D4}");
+            }
+            Seed(new Student { TenantId = TenantId, Name = "Ba", IsActive = true, AppUserId = Guid.NewGuid() });
+            Get<EventRecorder>().Events.Clear();
+            await RunWorkerAsync<UserSubscriptionCheckWorker, UserSubscriptionCheckJobArgs>();
+            Assert.Equal(1004, Events<UserNotSubscribedResourceTypeEto>().Select(x => x.StudentName).Distinct().Count());
         }
 
         [Fact]

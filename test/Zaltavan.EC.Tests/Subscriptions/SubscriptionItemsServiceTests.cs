@@ -136,6 +136,7 @@ namespace Zaltavan.EC.Tests.Subscriptions
             var piano = Seed(new Resource { TenantId = TenantId, Name = "Piano", Price = 1000, PriceAllowedResourceQuantity = 10, HourlyPrice = 90 });
             var card = SeedSubscription("piano", admin.Id, piano, SubscriptionType.Session, 10);
             Assert.Equal(4, await Batch(card, SeedPayment(card, 400, sessions: 4).Id));
+            Assert.Equal(0, await Batch(card, SeedPayment(card, 50, sessions: 0).Id));
             var lessons = (await Items(card)).OrderBy(i => i.Name).ToList();
             Assert.Equal(new[] { "piano-10", "piano-7", "piano-8", "piano-9" }, lessons.Select(i => i.Name));
             Assert.All(lessons, l => Assert.Equal((Mode.Session, SubscriptionItemType.Regular, 100m, 100m, (DateTime?)null), (l.ConsumingMode, l.SubscriptionItemType, l.Amount!.Value, l.OriginalPrice!.Value, l.StartTime)));

@@ -94,6 +94,8 @@ namespace Zaltavan.EC.Tests.Subscriptions
 
             var detail = await service.GetWithNavigationPropertiesAsync(created.Id);
             Assert.Equal((200m, 10m, "$10.00"), (detail.CurrentCumulativePaymentAmount, detail.SubscriptionRefundableAmount, detail.SubscriptionRefundableAmountString));
+            CultureInfo.CurrentCulture = new CultureInfo("en");
+            Assert.Equal("$310.00", (await service.GetListAsync(new GetSubscriptionsInput { ResourceId = resource.Id })).Items[0].TotalPaymentAmountString);
             Assert.Equal(created.Name, (await service.GetAsync(created.Id)).Name);
 
             Assert.Equal(resource.Id, Assert.Single((await service.GetResourceLookupAsync(new LookupRequestDto { Filter = "Room" })).Items).Id);
@@ -193,6 +195,7 @@ namespace Zaltavan.EC.Tests.Subscriptions
             var stream = await Get<ITempFileAppService>().GetFileWithStreamAsync(file);
             Assert.Equal((download.Content!.Length, file.FileName), (stream.ContentLength, stream.FileName));
             Assert.Null((await Get<ITempFileAppService>().GetFileWithBytesAsync(new FileDto("x.xlsx", "t"))).Content);
+            await Assert.ThrowsAsync<EntityNotFoundException>(() => Get<ITempFileAppService>().GetFileWithStreamAsync(new FileDto("x.xlsx", "t")));
         }
 
         [Fact]

@@ -98,7 +98,7 @@ namespace Zaltavan.EC.Subscriptions.BackgroundJobs
                 foreach (var entity in expiredSubscriptions)
                 {
                     var student = await _studentsAppService.GetByUserAsync(entity.AppUserId);
-                    var appUser = await _appUserRepository.GetAsync(entity.AppUserId);
+                    var appUser = await _appUserRepository.FindAsync(entity.AppUserId);
                     var resource = await _resourceRepository.GetAsync(entity.ResourceId);
 
                     var smsAllowed = false;
@@ -110,7 +110,7 @@ namespace Zaltavan.EC.Subscriptions.BackgroundJobs
                             )
                         {
                             if (!resource.IsOneTimeSubscription &&
-                                student.IsActive && !appUser.IsDeleted)
+                                student?.IsActive == true && appUser?.IsDeleted == false)
                             {
                                 smsAllowed = true;
                             }
@@ -155,7 +155,7 @@ namespace Zaltavan.EC.Subscriptions.BackgroundJobs
                     catch (Exception ex)
                     {
                         _logger.LogError($"Subscription{entity.DisplayName} with resource {resource?.DisplayName} for {student?.Name}({student?.SerialNumber} {appUser?.Surname + appUser?.Name}) has been expired but tenant couldn't be made passive !");
-                        _logger.LogError(ex.Message, ex); 
+                        _logger.LogError(ex, ex.Message); 
                     }
                 }
             }

@@ -1126,7 +1126,7 @@ namespace Zaltavan.EC.Subscriptions
                         {
                             if (subscriptionPayment.ActualAmount != resource.Price)
                             {
-                                if (subscriptionPayment.SubscriptionCount != null)
+                                if (subscriptionPayment.SubscriptionCount > 0)
                                 {
                                     price = Math.Round(subscriptionPayment.ActualAmount / subscriptionPayment.SubscriptionCount.Value, 4);
                                 }

@@ -8,6 +8,7 @@ using Zaltavan.EC.Localization;
 using Microsoft.Extensions.Localization;
 using Zaltavan.EC.Shared;
 using Volo.Abp.Caching;
+using Volo.Abp.Domain.Entities;
 
 namespace Zaltavan.EC.Storage
 {
@@ -38,7 +39,7 @@ namespace Zaltavan.EC.Storage
 
         public async Task<RemoteStreamContent> GetFileWithStreamAsync(FileDto file)
         {           
-            return new RemoteStreamContent(new MemoryStream(await _cache.GetAsync(file.FileToken)), file.FileName, file.FileType);
+            return new RemoteStreamContent(new MemoryStream(await _cache.GetAsync(file.FileToken) ?? throw new EntityNotFoundException(typeof(FileDto), file.FileToken)), file.FileName, file.FileType);
 
         }
 

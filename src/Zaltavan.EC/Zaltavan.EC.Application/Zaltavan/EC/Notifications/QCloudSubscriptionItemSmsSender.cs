@@ -387,7 +387,7 @@ namespace Zaltavan.EC.Notifications
 
 
                 var smsSenderEnabled = await _settingProvider.GetAsync<bool>("EC.SmsSender.Enabled", false);
-                string consumedNotifyToSubscriberTemplateId = await _settingProvider.GetOrNullAsync("EC.SmsSender.Subscription.SubscriptionItem.UndoConsumeNotifyToSubscriberTemplateId_ByTimes");
+                string consumedNotifyToSubscriberTemplateId = await _settingProvider.GetOrNullAsync("EC.SmsSender.Subscription.SubscriptionItem.UndoConsumeNotifyToSubscriberTemplateId");
 
                 if (eventData.SubscriptionType == SubscriptionType.Number)
                 {
@@ -410,6 +410,10 @@ namespace Zaltavan.EC.Notifications
                         sms.Properties.Add("TemplateParamSet", new string[] { subscriberFullName, resourceName, eventData.MeasureUnit, consumedTimeString,
                             eventData.Remark,eventData.ConsumedCount.ToString() + eventData.MeasureUnit, eventData.MeasureUnit, eventData.RemainingCount.ToString() + eventData.MeasureUnit});
                     }
+                    else
+                    {
+                        sms.Properties.Add("TemplateParamSet", new string[] { subscriberFullName, resourceName, consumedTimeString, eventData.Remark, amountString });
+                    }
 
                 
                         await _smsSender.SendAsync(sms);
@@ -417,7 +421,7 @@ namespace Zaltavan.EC.Notifications
                     _logger.LogInformation($"Tenant {eventData.TenantId}, sent a {nameof(SubscriptionItemUndoConsumeEto)} sms for {subscriberFullName} with phone number {phoneNumber} items on {DateTime.Now}");
                 }
 
-                var toContactsTemplateId = await _settingProvider.GetOrNullAsync("EC.SmsSender.Subscription.SubscriptionItem.UndoConsumeNotifyToSubscriberParentsTemplateId_ByTimes");
+                var toContactsTemplateId = await _settingProvider.GetOrNullAsync("EC.SmsSender.Subscription.SubscriptionItem.UndoConsumeNotifyToSubscriberParentsTemplateId");
                 if (eventData.SubscriptionType == SubscriptionType.Number)
                 {
                     toContactsTemplateId = await _settingProvider.GetOrNullAsync("EC.SmsSender.Subscription.SubscriptionItem.UndoConsumeNotifyToSubscriberParentsTemplateId_ByTimes");
@@ -443,6 +447,10 @@ namespace Zaltavan.EC.Notifications
                         {
                             sms.Properties.Add("TemplateParamSet", new string[] { subscriberFullName, subscriberFullName, resourceName, eventData.MeasureUnit, consumedTimeString,
                             eventData.Remark,eventData.ConsumedCount.ToString() + eventData.MeasureUnit, eventData.MeasureUnit,eventData.RemainingCount.ToString() + eventData.MeasureUnit,eventData.MeasureUnit,eventData.ResourceName });
+                        }
+                        else
+                        {
+                            sms.Properties.Add("TemplateParamSet", new string[] { subscriberFullName, resourceName, consumedTimeString, eventData.Remark, amountString });
                         }
                         
                         await _smsSender.SendAsync(sms);

@@ -124,7 +124,7 @@ namespace Zaltavan.EC.Subscriptions
                 }
             }
             var result = ObjectMapper.Map<List<SubscriptionWithNavigationProperties>, List<SubscriptionWithNavigationPropertiesDto>>(items);
-            var cultureName = $"{CultureInfo.CurrentCulture.Parent}-{RegionInfo.CurrentRegion}";
+            var cultureName = CultureInfo.CreateSpecificCulture(CultureInfo.CurrentCulture.Name).Name;
             var currentCultureInfo = new System.Globalization.CultureInfo(cultureName);
             foreach (var item in result)
             {
@@ -195,7 +195,7 @@ namespace Zaltavan.EC.Subscriptions
                 }
             }
             var result = ObjectMapper.Map<List<SubscriptionWithNavigationProperties>, List<SubscriptionWithNavigationPropertiesDto>>(items);
-            var cultureName = $"{CultureInfo.CurrentCulture.Parent}-{RegionInfo.CurrentRegion}";
+            var cultureName = CultureInfo.CreateSpecificCulture(CultureInfo.CurrentCulture.Name).Name;
             var currentCultureInfo = new System.Globalization.CultureInfo(cultureName);
             foreach (var item in result)
             {
@@ -253,7 +253,7 @@ namespace Zaltavan.EC.Subscriptions
 
             result.SubscriptionBeginDate = result.Subscription.SubscriptionBeginDateUtc?.ToLocalTime();
             result.SubscriptionEndDate = result.Subscription.SubscriptionEndDateUtc?.ToLocalTime();
-            var cultureName = $"{CultureInfo.CurrentCulture.Parent}-{RegionInfo.CurrentRegion}";
+            var cultureName = CultureInfo.CreateSpecificCulture(CultureInfo.CurrentCulture.Name).Name;
             var currentCultureInfo = new System.Globalization.CultureInfo(cultureName);
             var totalPaymentAmount = await _subscriptionPaymentManager.GetSubscriptionTotalPaymentAmountAsync(result.Subscription.TenantId, result.Subscription.Id);
             result.TotalPaymentAmount = totalPaymentAmount;
@@ -492,7 +492,7 @@ namespace Zaltavan.EC.Subscriptions
 
             if (latestSubscriptionChange != null && latestSubscriptionChange.State == input.State && latestSubscriptionChange.ChangeReason == input.ChangeReason && latestSubscriptionChange.Remark != input.ChangeRemark)
             {
-                var subscriptionChangeQueryable = (await _subscriptionChangeRepository.GetQueryableAsync()).Where(x => x.SubscriptionId == subscription.Id && x.State == originalSubscriptionState && x.ChangeReason == latestSubscriptionChange.ChangeReason);
+                var subscriptionChangeQueryable = (await _subscriptionChangeRepository.GetQueryableAsync()).Where(x => x.SubscriptionId == subscription.Id && x.State == originalSubscriptionState && x.ChangeReason == latestSubscriptionChange.ChangeReason).OrderByDescending(x => x.ChangedTime).ThenByDescending(x => x.CreationTime);
                 var targetSubscriptionChange = await AsyncExecuter.FirstOrDefaultAsync(subscriptionChangeQueryable);
                 if (targetSubscriptionChange != null)
                 {
@@ -554,7 +554,7 @@ namespace Zaltavan.EC.Subscriptions
             var subscription = await _subscriptionRepository.GetAsync(id);
             if (subscription != null)
             {
-                var cultureName = $"{CultureInfo.CurrentCulture.Parent}-{RegionInfo.CurrentRegion}";
+                var cultureName = CultureInfo.CreateSpecificCulture(CultureInfo.CurrentCulture.Name).Name;
                 var currentCultureInfo = new System.Globalization.CultureInfo(cultureName);
                 var student = await _studentsAppService.GetByUserAsync(subscription.AppUserId);
                 var resource = await _resourceRepository.GetAsync(subscription.ResourceId);
