@@ -218,13 +218,13 @@ namespace Zaltavan.EC.Payments
             result.SubscriptionCumulativePaymentAmount = subscriptionCumulativePaymentAmount;
             result.SubscriptionCumulativePaymentAmountString = subscriptionCumulativePaymentAmount.ToString("C", currentCultureInfo);
 
-            var resourceBeginDateUtc = Clock.Now.Date.AddDays(1);
-            var resourceEndDateUtc = result.SubscriptionPayment.ResourceEndDateUtc?.ToLocalTime();
-            var subscriptionCumulativePaymentAmountResult = await _subscriptionPaymentManager.GetSubscriptionCurrentCumulativePaymentAmountAsync(result.Subscription.TenantId, result.Subscription.Id, resourceBeginDateUtc, resourceEndDateUtc);
-            result.SubscriptionCurrentCumulativePaymentAmount = subscriptionCumulativePaymentAmountResult.Amount;
-            result.SubscriptionCurrentCumulativePaymentAmountString = subscriptionCumulativePaymentAmountResult.Amount.ToString("C", currentCultureInfo);
-            result.SubscriptionRefundableAmount = subscriptionCumulativePaymentAmountResult.RefundableAmountBySubscriptionItems;
-            result.SubscriptionRefundableAmountString = subscriptionCumulativePaymentAmountResult.RefundableAmountBySubscriptionItems.ToString("C", currentCultureInfo);
+            var resourceBeginDate = Clock.Now.Date.AddDays(1);
+            var resourceEndDate = result.SubscriptionPayment.ResourceEndDateUtc?.ToLocalTime();
+            var subscriptionCurrentCumulativePaymentAmountResult = await _subscriptionPaymentManager.GetSubscriptionCurrentCumulativePaymentAmountAsync(result.Subscription.TenantId, result.Subscription.Id, resourceBeginDate, resourceEndDate);
+            result.SubscriptionCurrentCumulativePaymentAmount = subscriptionCurrentCumulativePaymentAmountResult.Amount;
+            result.SubscriptionCurrentCumulativePaymentAmountString = subscriptionCurrentCumulativePaymentAmountResult.Amount.ToString("C", currentCultureInfo);
+            result.SubscriptionRefundableAmount = subscriptionCurrentCumulativePaymentAmountResult.RefundableAmountBySubscriptionItems;
+            result.SubscriptionRefundableAmountString = subscriptionCurrentCumulativePaymentAmountResult.RefundableAmountBySubscriptionItems.ToString("C", currentCultureInfo);
 
             return result;
         }
@@ -328,14 +328,14 @@ namespace Zaltavan.EC.Payments
 
             var number = await _subscriptionPaymentManager.GetNewSerialNumberAsync(subscription!.TenantId);
 
-            DateTime? resourceBeginDateUtc = null;
-            DateTime? resourceEndDateUtc = input.ResourceEndDate?.Date;
-            if (resourceEndDateUtc.HasValue)
+            DateTime? resourceBeginDate = null;
+            DateTime? resourceEndDate = input.ResourceEndDate?.Date;
+            if (resourceEndDate.HasValue)
             {
-                resourceEndDateUtc = resourceEndDateUtc.Value.Date.AddDays(1);
+                resourceEndDate = resourceEndDate.Value.Date.AddDays(1);
                 if (input.ExtendDayCount != null)
                 {
-                    resourceEndDateUtc = resourceEndDateUtc.Value.AddDays((double)input.ExtendDayCount);
+                    resourceEndDate = resourceEndDate.Value.AddDays((double)input.ExtendDayCount);
                 }
             }
 
@@ -343,53 +343,53 @@ namespace Zaltavan.EC.Payments
             {
                 case ResourcePaymentType.New:
                 case ResourcePaymentType.BuyNow:
-                    resourceBeginDateUtc = (input.ResourceBeginDate ?? Clock.Now).Date;
+                    resourceBeginDate = (input.ResourceBeginDate ?? Clock.Now).Date;
                     if (subscription.SubscriptionType == SubscriptionType.CountCard)
                     {
-                        resourceBeginDateUtc = input.ResourceBeginDate?.Date;
+                        resourceBeginDate = input.ResourceBeginDate?.Date;
                     }
                     break;
                 case ResourcePaymentType.Extend://延长续费
                 case ResourcePaymentType.Upgrade://升级续费
-                    bool isSubscriptionRecyclingEnabled = await _settingProvider.GetAsync<bool>("EC.Subscription.AllowSubscriptionInterruptAndRestart");
-                    if (isSubscriptionRecyclingEnabled || resource.IsOneTimeSubscription)
+                    bool isSubscriptionInterruptAndRestartAllowed = await _settingProvider.GetAsync<bool>("EC.Subscription.AllowSubscriptionInterruptAndRestart");
+                    if (isSubscriptionInterruptAndRestartAllowed || resource.IsOneTimeSubscription)
                     {
-                        resourceBeginDateUtc = (!subscription.IsSubscriptionEnded()
+                        resourceBeginDate = (!subscription.IsSubscriptionEnded()
                                                     ? (subscription.SubscriptionEndDateUtc?.AddSeconds(1).ToLocalTime() ?? (input.ResourceBeginDate ?? Clock.Now).Date)
                                                     : Clock.Now.Date);
                     }
                     else
                     {
-                        resourceBeginDateUtc = subscription.SubscriptionEndDateUtc?.AddSeconds(1).ToLocalTime() ?? (input.ResourceBeginDate ?? Clock.Now).Date;
-                        if (input.PaymentPeriodType == PaymentPeriodType.Customized && resourceEndDateUtc.HasValue
+                        resourceBeginDate = subscription.SubscriptionEndDateUtc?.AddSeconds(1).ToLocalTime() ?? (input.ResourceBeginDate ?? Clock.Now).Date;
+                        if (input.PaymentPeriodType == PaymentPeriodType.Customized && resourceEndDate.HasValue
                             && subscription.SubscriptionEndDateUtc.HasValue
-                            && resourceEndDateUtc.Value.AddDays(-1).Date == subscription.SubscriptionEndDateUtc.Value.ToLocalTime().Date)
+                            && resourceEndDate.Value.AddDays(-1).Date == subscription.SubscriptionEndDateUtc.Value.ToLocalTime().Date)
                         {
-                            resourceBeginDateUtc = subscription.SubscriptionEndDateUtc?.ToLocalTime().Date ?? (input.ResourceBeginDate ?? Clock.Now).Date;
+                            resourceBeginDate = subscription.SubscriptionEndDateUtc?.ToLocalTime().Date ?? (input.ResourceBeginDate ?? Clock.Now).Date;
                         }
                     }
                     if (subscription.SubscriptionType == SubscriptionType.CountCard)
                     {
-                        resourceBeginDateUtc = subscription.SubscriptionEndDateUtc?.AddSeconds(1).ToLocalTime();
+                        resourceBeginDate = subscription.SubscriptionEndDateUtc?.AddSeconds(1).ToLocalTime();
                     }
                     break;
             }
 
-            double diffenentDayCount = 0;
+            double dayCount = 0;
             if (input.PaymentPeriodType == PaymentPeriodType.Customized)
             {
-                if (resourceBeginDateUtc.HasValue && resourceEndDateUtc == null && input.ExtendDayCount is not null)
+                if (resourceBeginDate.HasValue && resourceEndDate == null && input.ExtendDayCount is not null)
                 {
-                    resourceEndDateUtc = resourceBeginDateUtc.Value.AddDays((int)input.ExtendDayCount);
-                    diffenentDayCount = input.ExtendDayCount!.Value;
+                    resourceEndDate = resourceBeginDate.Value.AddDays((int)input.ExtendDayCount);
+                    dayCount = input.ExtendDayCount!.Value;
                 }
-                if (resourceBeginDateUtc.HasValue && resourceEndDateUtc.HasValue)
+                if (resourceBeginDate.HasValue && resourceEndDate.HasValue)
                 {
-                    TimeSpan? timeSpan = resourceEndDateUtc - resourceBeginDateUtc;
-                    diffenentDayCount = timeSpan.Value.TotalDays;
-                    if (diffenentDayCount < 0 || (resourceEndDateUtc < resourceBeginDateUtc))
+                    TimeSpan? timeSpan = resourceEndDate - resourceBeginDate;
+                    dayCount = timeSpan.Value.TotalDays;
+                    if (dayCount < 0 || (resourceEndDate < resourceBeginDate))
                     {
-                        resourceBeginDateUtc = resourceBeginDateUtc.Value.AddDays(-1);
+                        resourceBeginDate = resourceBeginDate.Value.AddDays(-1);
                     }
                 }
             }
@@ -425,74 +425,74 @@ namespace Zaltavan.EC.Payments
                 switch (subscriptionChargingMode)
                 {
                     case SubscriptionChargingMode.Custom:
-                        if (resourceBeginDateUtc.HasValue && resourceEndDateUtc == null && input.ExtendDayCount is not null)
+                        if (resourceBeginDate.HasValue && resourceEndDate == null && input.ExtendDayCount is not null)
                         {
-                            resourceEndDateUtc = resourceBeginDateUtc.Value.AddDays((int)input.ExtendDayCount);
-                            diffenentDayCount = input.ExtendDayCount!.Value;
+                            resourceEndDate = resourceBeginDate.Value.AddDays((int)input.ExtendDayCount);
+                            dayCount = input.ExtendDayCount!.Value;
                         }
-                        if (resourceBeginDateUtc.HasValue && resourceEndDateUtc.HasValue)
+                        if (resourceBeginDate.HasValue && resourceEndDate.HasValue)
                         {
-                            TimeSpan? timeSpan = resourceEndDateUtc - resourceBeginDateUtc;
-                            diffenentDayCount = timeSpan.Value.TotalDays;
-                            if (diffenentDayCount < 0 || (resourceEndDateUtc < resourceBeginDateUtc))
+                            TimeSpan? timeSpan = resourceEndDate - resourceBeginDate;
+                            dayCount = timeSpan.Value.TotalDays;
+                            if (dayCount < 0 || (resourceEndDate < resourceBeginDate))
                             {
-                                resourceBeginDateUtc = resourceBeginDateUtc.Value.AddDays(-1);
+                                resourceBeginDate = resourceBeginDate.Value.AddDays(-1);
                             }
                         }
-                        if (resourceBeginDateUtc.HasValue && resourceEndDateUtc == null)
+                        if (resourceBeginDate.HasValue && resourceEndDate == null)
                         {
-                            resourceEndDateUtc = null;
+                            resourceEndDate = null;
                         }
                         break;
                     case SubscriptionChargingMode.Daily:
-                        diffenentDayCount = (int)input.PaymentPeriodType * (input.DailyCount is not null ? input.DailyCount.Value : 1);
-                        resourceEndDateUtc = resourceBeginDateUtc?.AddDays(diffenentDayCount);
+                        dayCount = (int)input.PaymentPeriodType * (input.DailyCount ?? 1);
+                        resourceEndDate = resourceBeginDate?.AddDays(dayCount);
                         break;
                     case SubscriptionChargingMode.Weekly:
-                        diffenentDayCount = (int)input.PaymentPeriodType * (input.WeeklyCount is not null ? input.WeeklyCount.Value : 1);
-                        resourceEndDateUtc = resourceBeginDateUtc?.AddDays(diffenentDayCount);
+                        dayCount = (int)input.PaymentPeriodType * (input.WeeklyCount ?? 1);
+                        resourceEndDate = resourceBeginDate?.AddDays(dayCount);
                         break;
                     case SubscriptionChargingMode.Monthly:
                         int monthCount = (int)input.PaymentPeriodType / 30;
                         if (monthCount > 0 && (int)input.PaymentPeriodType > 7)
                         {
-                            resourceEndDateUtc = resourceBeginDateUtc?.AddMonths(monthCount);
-                            diffenentDayCount = (resourceEndDateUtc - resourceBeginDateUtc)?.TotalDays ?? 0;
+                            resourceEndDate = resourceBeginDate?.AddMonths(monthCount);
+                            dayCount = (resourceEndDate - resourceBeginDate)?.TotalDays ?? 0;
                         }
                         else
                         {
-                            diffenentDayCount = (int)input.PaymentPeriodType;
-                            resourceEndDateUtc = resourceBeginDateUtc?.AddDays(diffenentDayCount);
+                            dayCount = (int)input.PaymentPeriodType;
+                            resourceEndDate = resourceBeginDate?.AddDays(dayCount);
                         }
                         break;
                     case SubscriptionChargingMode.Yearly:
                         int yearCount = (int)input.PaymentPeriodType / 365;
-                        resourceEndDateUtc = resourceBeginDateUtc?.AddYears(yearCount);
-                        diffenentDayCount = (resourceEndDateUtc - resourceBeginDateUtc)?.TotalDays ?? 0;
+                        resourceEndDate = resourceBeginDate?.AddYears(yearCount);
+                        dayCount = (resourceEndDate - resourceBeginDate)?.TotalDays ?? 0;
                         break;
                     case SubscriptionChargingMode.Periodic:
-                        diffenentDayCount = 0;
+                        dayCount = 0;
                         if (resource.PeriodicDayCount is not null)
                         {
-                            diffenentDayCount = resource.PeriodicDayCount.Value;
+                            dayCount = resource.PeriodicDayCount.Value;
                         }
-                        if (diffenentDayCount > 0)
+                        if (dayCount > 0)
                         {
-                            resourceEndDateUtc = resourceBeginDateUtc?.AddDays(diffenentDayCount);
+                            resourceEndDate = resourceBeginDate?.AddDays(dayCount);
                         }
                         break;
                     default:
-                        diffenentDayCount = (int)input.PaymentPeriodType;
-                        resourceEndDateUtc = resourceBeginDateUtc?.AddDays(diffenentDayCount);
+                        dayCount = (int)input.PaymentPeriodType;
+                        resourceEndDate = resourceBeginDate?.AddDays(dayCount);
                         break;
                 }
             }
 
-            var currentUser = await _appUserRepository.GetAsync(input.AppUserId);
-            string userName = $"{currentUser?.Surname}{currentUser?.Name}";
+            var appUser = await _appUserRepository.GetAsync(input.AppUserId);
+            string userName = $"{appUser?.Surname}{appUser?.Name}";
 
-            var paymentResourceBeginDateUtc = resourceBeginDateUtc?.ToUniversalTime();
-            var paymentResourceEndDateUtc = resourceEndDateUtc?.ToUniversalTime().AddSeconds(-1);
+            var paymentResourceBeginDateUtc = resourceBeginDate?.ToUniversalTime();
+            var paymentResourceEndDateUtc = resourceEndDate?.ToUniversalTime().AddSeconds(-1);
             var negativeResourceBeginDateUtc = input.NegativeResourceBeginDate?.ToUniversalTime();
             var negativeResourceEndDateUtc = input.NegativeResourceEndDate?.ToUniversalTime().AddDays(1).AddSeconds(-1);
 
@@ -520,7 +520,7 @@ namespace Zaltavan.EC.Payments
             subscriptionPayment.ResourceEndDateUtc = paymentResourceEndDateUtc;
             subscriptionPayment.Amount = paymentAmount;
             subscriptionPayment.ActualAmount = paymentAmount - paymentAmount * input.Discount;
-            subscriptionPayment.DayCount = (int)(Math.Round(diffenentDayCount, 0, MidpointRounding.AwayFromZero));
+            subscriptionPayment.DayCount = (int)(Math.Round(dayCount, 0, MidpointRounding.AwayFromZero));
             subscriptionPayment.Refundable = input.Refundable;
             if (paymentAmount > 0)
             {
@@ -799,7 +799,7 @@ namespace Zaltavan.EC.Payments
             await _subscriptionManager.UpdateSubscriptionAsync(subscriptionPayment.TenantId, subscriptionPayment.SubscriptionId, true, false,
                 subscriptionPayment.PaymentPeriodType, subscriptionPayment.ResourceId ?? Guid.Empty, ResourcePaymentType.BuyNow,
                 subscriptionPayment.ResourceBeginDateUtc, subscriptionPayment.ResourceEndDateUtc, CurrentUser.Id,
-                subscriptionPayment.DayCount != null ? subscriptionPayment.DayCount.Value : 0d,
+                subscriptionPayment.DayCount ?? 0,
                 subscriptionPayment.SubscriptionCount ?? 0);
 
             await _subscriptionPaymentRepository.UpdateAsync(subscriptionPayment, true);
@@ -826,7 +826,7 @@ namespace Zaltavan.EC.Payments
             await _subscriptionManager.UpdateSubscriptionAsync(subscriptionPayment.TenantId, subscriptionPayment.SubscriptionId, true, null,
                 subscriptionPayment.PaymentPeriodType, subscriptionPayment.ResourceId ?? Guid.Empty, ResourcePaymentType.New,
                 subscriptionPayment.ResourceBeginDateUtc, subscriptionPayment.ResourceEndDateUtc, CurrentUser.Id,
-                subscriptionPayment.DayCount != null ? subscriptionPayment.DayCount.Value : 0d,
+                subscriptionPayment.DayCount ?? 0,
                 subscriptionPayment.SubscriptionCount ?? 0);
 
             await _subscriptionPaymentRepository.UpdateAsync(subscriptionPayment, true);
@@ -853,7 +853,7 @@ namespace Zaltavan.EC.Payments
             await _subscriptionManager.UpdateSubscriptionAsync(subscriptionPayment.TenantId, subscriptionPayment.SubscriptionId, true, null,
                 subscriptionPayment.PaymentPeriodType, subscriptionPayment.ResourceId ?? Guid.Empty, ResourcePaymentType.Upgrade,
                 null, subscriptionPayment.ResourceEndDateUtc, CurrentUser.Id,
-                subscriptionPayment.DayCount != null ? subscriptionPayment.DayCount.Value : 0d,
+                subscriptionPayment.DayCount ?? 0,
                 subscriptionPayment.SubscriptionCount ?? 0);
 
             await _subscriptionPaymentRepository.UpdateAsync(subscriptionPayment, true);
@@ -880,7 +880,7 @@ namespace Zaltavan.EC.Payments
             await _subscriptionManager.UpdateSubscriptionAsync(subscriptionPayment.TenantId, subscriptionPayment.SubscriptionId, true, null,
                 subscriptionPayment.PaymentPeriodType, subscriptionPayment.ResourceId ?? Guid.Empty, ResourcePaymentType.Extend,
                 null, subscriptionPayment.ResourceEndDateUtc, CurrentUser.Id,
-                subscriptionPayment.DayCount != null ? subscriptionPayment.DayCount.Value : 0d,
+                subscriptionPayment.DayCount ?? 0,
                 subscriptionPayment.SubscriptionCount ?? 0);
 
             await _subscriptionPaymentRepository.UpdateAsync(subscriptionPayment, true);
@@ -1015,8 +1015,7 @@ namespace Zaltavan.EC.Payments
             }
 
             var oldResource = await _resourceRepository.GetAsync(subscription.ResourceId);
-            var upgradePrice = await _subscriptionManager.GetUpgradePriceAsync(oldResource, targetResource, remainingDaysCount);
-            return upgradePrice;
+            return await _subscriptionManager.GetUpgradePriceAsync(oldResource, targetResource, remainingDaysCount);
         }
 
         private async Task GeneratePaymentGuidAsync(ProcessPaymentRequest? processPaymentRequest)
@@ -1241,11 +1240,11 @@ namespace Zaltavan.EC.Payments
 
                                 if (subscriptionPayment.NegativeResourceBeginDateUtc != null && subscriptionPayment.NegativeResourceEndDateUtc != null)
                                 {
-                                    int rev = 0;
+                                    int itemIndex = 0;
                                     for (var durationItemDateTime = subscriptionPayment.NegativeResourceBeginDateUtc.Value; durationItemDateTime.CompareTo(subscriptionPayment.NegativeResourceEndDateUtc.Value) <= 0; durationItemDateTime = durationItemDateTime.AddDays(1))
                                     {
-                                        subscriptionItems[rev].NegativeBelongDate = durationItemDateTime;
-                                        rev++;
+                                        subscriptionItems[itemIndex].NegativeBelongDate = durationItemDateTime;
+                                        itemIndex++;
                                     }
                                 }
                                 foreach (var subscriptionItem in subscriptionItems)
@@ -1366,11 +1365,11 @@ namespace Zaltavan.EC.Payments
 
                                 if (subscriptionPayment.NegativeResourceBeginDateUtc != null && subscriptionPayment.NegativeResourceEndDateUtc != null)
                                 {
-                                    int rev = 0;
+                                    int itemIndex = 0;
                                     for (var durationItemDateTime = subscriptionPayment.NegativeResourceEndDateUtc.Value; durationItemDateTime.CompareTo(subscriptionPayment.NegativeResourceBeginDateUtc.Value) >= 0; durationItemDateTime = durationItemDateTime.AddDays(-1))
                                     {
-                                        subscriptionItems[rev].NegativeBelongDate = durationItemDateTime;
-                                        rev++;
+                                        subscriptionItems[itemIndex].NegativeBelongDate = durationItemDateTime;
+                                        itemIndex++;
                                     }
                                 }
                                 foreach (var subscriptionItem in subscriptionItems)

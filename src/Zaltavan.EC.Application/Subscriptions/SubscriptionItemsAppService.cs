@@ -166,9 +166,9 @@ namespace Zaltavan.EC.Subscriptions
             input.MaxResultCount = int.MaxValue;
             using (_subscriptionItemRepository.DisableTracking())
             {
-                var queryable = await _subscriptionItemRepository.GetListWithNavigationPropertiesAsync(input.FilterText, input.Name, input.ConsumerId, input.State, input.ConsumingMode, input.PlannedDateTimeMin, input.PlannedDateTimeMax, input.ConsumedDateTimeMin, input.ConsumedDateTimeMax, input.RemindTimeSpanMin, input.RemindTimeSpanMax, input.StartTimeMin, input.StartTimeMax, input.EndTimeMin, input.EndTimeMax, input.IsAllDayEvent, input.Location, input.Description, input.Group, input.OriginalPriceMin, input.OriginalPriceMax, input.PriceMin, input.PriceMax, input.Title, input.Url, input.StartTimeStr, input.EndTimeStr, input.ClassNames, input.Editable, input.StartEditable, input.DurationEditable, input.ResourceEditable, input.Refundable, input.BelongDateMin, input.BelongDateMax, input.NegativeBelongDateMin, input.NegativeBelongDateMax, input.InitialPriceMin, input.InitialPriceMax, input.AmountMin, input.AmountMax, input.RefundAmountMin, input.RefundAmountMax, input.ConsumedAmountMin, input.ConsumedAmountMax, input.SubscriptionItemType, input.ValidDateMin, input.ValidDateMax, input.SubscriptionId, input.SubscriptionPaymentId, input.ResourceId, input.ResourceCategoryId, input.ResourceTypeId, input.Sorting, input.MaxResultCount, input.SkipCount);
+                var itemsWithNavigationProperties = await _subscriptionItemRepository.GetListWithNavigationPropertiesAsync(input.FilterText, input.Name, input.ConsumerId, input.State, input.ConsumingMode, input.PlannedDateTimeMin, input.PlannedDateTimeMax, input.ConsumedDateTimeMin, input.ConsumedDateTimeMax, input.RemindTimeSpanMin, input.RemindTimeSpanMax, input.StartTimeMin, input.StartTimeMax, input.EndTimeMin, input.EndTimeMax, input.IsAllDayEvent, input.Location, input.Description, input.Group, input.OriginalPriceMin, input.OriginalPriceMax, input.PriceMin, input.PriceMax, input.Title, input.Url, input.StartTimeStr, input.EndTimeStr, input.ClassNames, input.Editable, input.StartEditable, input.DurationEditable, input.ResourceEditable, input.Refundable, input.BelongDateMin, input.BelongDateMax, input.NegativeBelongDateMin, input.NegativeBelongDateMax, input.InitialPriceMin, input.InitialPriceMax, input.AmountMin, input.AmountMax, input.RefundAmountMin, input.RefundAmountMax, input.ConsumedAmountMin, input.ConsumedAmountMax, input.SubscriptionItemType, input.ValidDateMin, input.ValidDateMax, input.SubscriptionId, input.SubscriptionPaymentId, input.ResourceId, input.ResourceCategoryId, input.ResourceTypeId, input.Sorting, input.MaxResultCount, input.SkipCount);
 
-                var items = ObjectMapper.Map<List<SubscriptionItemWithNavigationProperties>, List<SubscriptionItemWithNavigationPropertiesDto>>(queryable);
+                var items = ObjectMapper.Map<List<SubscriptionItemWithNavigationProperties>, List<SubscriptionItemWithNavigationPropertiesDto>>(itemsWithNavigationProperties);
 
                 foreach(var item in items)
                 {
@@ -683,13 +683,13 @@ namespace Zaltavan.EC.Subscriptions
                                         {
                                             if (subscriptionPayment.NegativeResourceEndDateUtc != null)
                                             {
-                                                var id = 0;
+                                                var itemIndex = 0;
                                                 index = subscriptionPayment.NegativeResourceBeginDateUtc.Value;
                                                 while (index.CompareTo(subscriptionPayment.NegativeResourceEndDateUtc.Value) <= 0)
                                                 {
-                                                    subscriptionItems[id].NegativeBelongDate = index;
+                                                    subscriptionItems[itemIndex].NegativeBelongDate = index;
 
-                                                    id++;
+                                                    itemIndex++;
                                                     index = index.AddDays(1);
                                                 }
                                             }
@@ -864,13 +864,13 @@ namespace Zaltavan.EC.Subscriptions
                                         {
                                             if (subscriptionPayment.NegativeResourceEndDateUtc != null)
                                             {
-                                                var id = 0;
+                                                var itemIndex = 0;
                                                 index = subscriptionPayment.NegativeResourceEndDateUtc.Value;
                                                 while (index.CompareTo(subscriptionPayment.NegativeResourceBeginDateUtc.Value) >= 0)
                                                 {
-                                                    subscriptionItems[id].NegativeBelongDate = index;
+                                                    subscriptionItems[itemIndex].NegativeBelongDate = index;
 
-                                                    id++;
+                                                    itemIndex++;
                                                     index = index.AddDays(-1);
                                                 }
                                             }
@@ -1139,10 +1139,10 @@ namespace Zaltavan.EC.Subscriptions
                             {
                                 if (subscription.Count != null)
                                 {
-                                    var subscriptionItemSubscriptionType = SubscriptionItemType.Regular;
+                                    var subscriptionItemType = SubscriptionItemType.Regular;
                                     if (subscriptionPayment.ActualAmount == 0 || subscriptionPayment.Amount == 0)
                                     {
-                                        subscriptionItemSubscriptionType = SubscriptionItemType.ExchangeableSession;
+                                        subscriptionItemType = SubscriptionItemType.ExchangeableSession;
                                     }
 
                                     int index = 0;
@@ -1173,7 +1173,7 @@ namespace Zaltavan.EC.Subscriptions
                                             true,
                                             true,
                                             subscriptionPayment.Refundable,
-                                            subscriptionItemSubscriptionType,
+                                            subscriptionItemType,
                                             string.Format("{0}-{1}", subscription.Name, i + 1),
                                             null,
                                             null,
@@ -1258,7 +1258,7 @@ namespace Zaltavan.EC.Subscriptions
         [Authorize(ECPermissions.SubscriptionItems.Edit)]
         public virtual async Task<int> BulkUpdateAsync(string ids, SubscriptionItemBulkUpdateDto input)
         {
-            var consumedCount = 0;
+            var updatedCount = 0;
 
             var subscriptionItemIds = Array.Empty<string>();
             if (!string.IsNullOrWhiteSpace(ids))
@@ -1288,28 +1288,28 @@ namespace Zaltavan.EC.Subscriptions
                     {
                         subscriptionItem.Group = input.Group;
                     }
-                    if (input.OriginalPrice != null && input.OriginalPrice != null)
+                    if (input.OriginalPrice != null)
                     {
                         subscriptionItem.OriginalPrice = input.OriginalPrice;
                     }
-                    if (input.Price != null && input.Price != null)
+                    if (input.Price != null)
                     {
                         subscriptionItem.Price = input.Price;
                     }
-                    if (input.InitialPrice != null && input.InitialPrice != null)
+                    if (input.InitialPrice != null)
                     {
                         subscriptionItem.InitialPrice = input.InitialPrice;
                     }
-                    if (input.Amount != null && input.Amount != null)
+                    if (input.Amount != null)
                     {
                         subscriptionItem.Amount = input.Amount;
                     }
                     subscriptionItem.Refundable = input.Refundable;
-                    if (input.RefundAmount != null && input.RefundAmount != null)
+                    if (input.RefundAmount != null)
                     {
                         subscriptionItem.RefundAmount = input.RefundAmount;
                     }
-                    if (input.ConsumedAmount != null && input.ConsumedAmount != null)
+                    if (input.ConsumedAmount != null)
                     {
                         subscriptionItem.ConsumedAmount = input.ConsumedAmount;
                     }
@@ -1320,10 +1320,10 @@ namespace Zaltavan.EC.Subscriptions
 
                 await _subscriptionItemRepository.UpdateManyAsync(subscriptionItems);
 
-                consumedCount = subscriptionItemIds.Length;
+                updatedCount = subscriptionItemIds.Length;
             }
 
-            return consumedCount;
+            return updatedCount;
         }
 
         public virtual async Task<SubscriptionItemDto> GetConsumingSubscriptionItemAsync(Guid subscriptionId)
@@ -1400,9 +1400,8 @@ namespace Zaltavan.EC.Subscriptions
                 if (input.Observers.Count > 0)
                 {
                     var subscriptionItemObservers = new List<SubscriptionItemObserver>();
-                    foreach(var item in input.Observers)
+                    foreach(var observer in input.Observers)
                     {
-                        var observer = item;
                         if (observer != null)
                         {
                             if (observer.ObserverId != null)
@@ -1418,10 +1417,10 @@ namespace Zaltavan.EC.Subscriptions
                                         isPrincipal = observer.ObserverRole.Contains("principal", StringComparison.OrdinalIgnoreCase);
                                         isAssistant = observer.ObserverRole.Contains("assistant", StringComparison.OrdinalIgnoreCase);
                                     }
-                                    var cummissionByPercentage = false;
+                                    var commissionByPercentage = false;
                                     if (!string.IsNullOrEmpty(observer.CommissionMode))
                                     {
-                                        cummissionByPercentage = observer.CommissionMode.Contains("commissionbypercentage", StringComparison.OrdinalIgnoreCase);
+                                        commissionByPercentage = observer.CommissionMode.Contains("commissionbypercentage", StringComparison.OrdinalIgnoreCase);
                                     }
 
                                     var subscriptionItemObserver = new SubscriptionItemObserver(
@@ -1432,7 +1431,7 @@ namespace Zaltavan.EC.Subscriptions
                                         isPrincipal, 
                                         isAssistant, 
                                         subscriptionItem.ConsumerId, 
-                                        cummissionByPercentage, 
+                                        commissionByPercentage, 
                                         input.StartTime, 
                                         input.EndTime, 
                                         observer.Commission,
@@ -1523,9 +1522,8 @@ namespace Zaltavan.EC.Subscriptions
 
                         if (input.Observers.Count > 0)
                         {
-                            foreach (var item in input.Observers)
+                            foreach (var observer in input.Observers)
                             {
-                                var observer = item;
                                 if (observer != null)
                                 {
                                     if (observer.ObserverId != null)
@@ -1541,10 +1539,10 @@ namespace Zaltavan.EC.Subscriptions
                                                 isPrincipal = observer.ObserverRole.Contains("principal", StringComparison.OrdinalIgnoreCase);
                                                 isAssistant = observer.ObserverRole.Contains("assistant", StringComparison.OrdinalIgnoreCase);
                                             }
-                                            var cummissionByPercentage = false;
+                                            var commissionByPercentage = false;
                                             if (!string.IsNullOrEmpty(observer.CommissionMode))
                                             {
-                                                cummissionByPercentage = observer.CommissionMode.Contains("commissionbypercentage", StringComparison.OrdinalIgnoreCase);
+                                                commissionByPercentage = observer.CommissionMode.Contains("commissionbypercentage", StringComparison.OrdinalIgnoreCase);
                                             }
 
                                             var subscriptionItemObserver = new SubscriptionItemObserver(
@@ -1555,7 +1553,7 @@ namespace Zaltavan.EC.Subscriptions
                                                 isPrincipal, 
                                                 isAssistant, 
                                                 subscriptionItem.ConsumerId, 
-                                                cummissionByPercentage, 
+                                                commissionByPercentage, 
                                                 input.StartTime, 
                                                 input.EndTime, 
                                                 observer.Commission,
@@ -1591,7 +1589,7 @@ namespace Zaltavan.EC.Subscriptions
             
             var subscriptionItem = await _subscriptionItemRepository.GetAsync(id);
 
-            var previousConsumedDateTime = subscriptionItem.ConsumedDateTime ?? System.DateTime.Now;
+            var previousConsumedDateTime = subscriptionItem.ConsumedDateTime ?? DateTime.Now;
             subscriptionItem.State = SubscriptionItemStatus.Pending;
             subscriptionItem.ConsumedDateTime = null;
             subscriptionItem.ConsumedAmount = null;
