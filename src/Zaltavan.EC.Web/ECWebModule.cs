@@ -46,7 +46,7 @@ namespace Zaltavan.EC.Web
                 await context.AddBackgroundWorkerAsync<UserSubscriptionCheckWorker>();
                 await context.AddBackgroundWorkerAsync<SubscriptionWillExpireCheckWorker>();
                 await context.AddBackgroundWorkerAsync<SubscriptionPaymentTotalCheckWorker>();
-                await context.AddBackgroundWorkerAsync<SubscriptionExpiredCheckCheckWorker>();
+                await context.AddBackgroundWorkerAsync<SubscriptionExpiredCheckWorker>();
                 await context.AddBackgroundWorkerAsync<SubscriptionItemStatusUpdateWorker>();
             });
         }

@@ -138,7 +138,7 @@ namespace Zaltavan.EC.Tests.Subscriptions
             var running = Subscription(active, meals, now.AddDays(5));
             var userGone = Subscription(Guid.NewGuid(), meals, now.AddDays(-5));
 
-            await RunWorkerAsync<SubscriptionExpiredCheckCheckWorker, SubscriptionExpiredCheckJobArgs>();
+            await RunWorkerAsync<SubscriptionExpiredCheckWorker, SubscriptionExpiredCheckJobArgs>();
 
             var expired = Events<SubscriptionExpiredEto>().OrderBy(x => x.ResourceName).ThenBy(x => x.IsSendSms).ToList();
             Assert.Equal(new[] { ("Bus", false), ("Meals", false), ("Meals", true), ("Trip", false) }, expired.Select(x => (x.ResourceName!, x.IsSendSms)));

@@ -82,8 +82,6 @@ namespace Zaltavan.EC.Subscriptions.BackgroundJobs
 
             DateTime utcNow = _clock.Now.ToUniversalTime();
             _logger.LogInformation("DateToCheck:" + utcNow.Date.ToString());
-            var beginTime = args.BeginTime;
-            var endTime = args.EndTime;
 
             using (_currentTenant.Change(args.TenantId))
             {
@@ -95,17 +93,17 @@ namespace Zaltavan.EC.Subscriptions.BackgroundJobs
                   );
                 var expiredSubscriptions = await _asyncExecuter.ToListAsync(queryable);
                 _logger.LogInformation($"Tenant {args.TenantId} expired Subscriptions count:{expiredSubscriptions.Count}");
-                foreach (var entity in expiredSubscriptions)
+                foreach (var subscription in expiredSubscriptions)
                 {
-                    var student = await _studentsAppService.GetByUserAsync(entity.AppUserId);
-                    var appUser = await _appUserRepository.FindAsync(entity.AppUserId);
-                    var resource = await _resourceRepository.GetAsync(entity.ResourceId);
+                    var student = await _studentsAppService.GetByUserAsync(subscription.AppUserId);
+                    var appUser = await _appUserRepository.FindAsync(subscription.AppUserId);
+                    var resource = await _resourceRepository.GetAsync(subscription.ResourceId);
 
                     var smsAllowed = false;
                     try
                     {
                         if (
-                            entity.SubscriptionEndDateUtc.Value
+                            subscription.SubscriptionEndDateUtc.Value
                                 .AddDays(resource.WaitingDayAfterExpire.GetValueOrDefault()) < utcNow
                             )
                         {
@@ -115,21 +113,21 @@ namespace Zaltavan.EC.Subscriptions.BackgroundJobs
                                 smsAllowed = true;
                             }
 
-                            var result = await _subscriptionManager.EndSubscriptionAsync(entity, resource, utcNow);
+                            var result = await _subscriptionManager.EndSubscriptionAsync(subscription, resource, utcNow);
                             if (result == EndSubscriptionResult.Success)
                             {
                                 await _distributedEventBus.PublishAsync(
                                 new SubscriptionExpiredEto
                                 {
-                                    TenantId = entity.TenantId,
+                                    TenantId = subscription.TenantId,
                                     StudentId = student?.Id,
-                                    UserId = entity.AppUserId,
+                                    UserId = subscription.AppUserId,
                                     StudentName = student?.Name,
                                     StudentNumber = student?.SerialNumber,
                                     UserName = appUser?.Surname + appUser?.Name,
                                     ResourceName = resource?.DisplayName,
-                                    SubscriptionId = entity.Id,
-                                    ExpiringDateTime = entity.SubscriptionEndDateUtc.Value.ToLocalTime(),
+                                    SubscriptionId = subscription.Id,
+                                    ExpiringDateTime = subscription.SubscriptionEndDateUtc.Value.ToLocalTime(),
                                     IsSendSms = smsAllowed
                                 });
                             }
@@ -138,9 +136,9 @@ namespace Zaltavan.EC.Subscriptions.BackgroundJobs
                                 await _distributedEventBus.PublishAsync(
                                     new SubscriptionAssignedToAnotherResourceEto
                                     {
-                                        TenantId = entity.TenantId,
+                                        TenantId = subscription.TenantId,
                                         StudentId = student?.Id,
-                                        UserId = entity.AppUserId,
+                                        UserId = subscription.AppUserId,
                                         StudentName = student?.Name,
                                         StudentNumber = student?.SerialNumber,
                                         UserName = appUser?.Surname + appUser?.Name,
@@ -154,7 +152,7 @@ namespace Zaltavan.EC.Subscriptions.BackgroundJobs
                     }
                     catch (Exception ex)
                     {
-                        _logger.LogError($"Subscription{entity.DisplayName} with resource {resource?.DisplayName} for {student?.Name}({student?.SerialNumber} {appUser?.Surname + appUser?.Name}) has been expired but tenant couldn't be made passive !");
+                        _logger.LogError($"Subscription{subscription.DisplayName} with resource {resource?.DisplayName} for {student?.Name}({student?.SerialNumber} {appUser?.Surname + appUser?.Name}) has been expired but tenant couldn't be made passive !");
                         _logger.LogError(ex, ex.Message); 
                     }
                 }

@@ -37,7 +37,7 @@ namespace Zaltavan.EC.Subscriptions.BackgroundJobs
             IDistributedEventBus distributedEventBus,
             IClock clock,
             ISettingProvider settingProvider,
-            ILogger<UserSubscriptionCheckJob> logger)
+            ILogger<SubscriptionItemStatusUpdateJob> logger)
         {
             _subscriptionItemRepository = subscriptionItemRepository;
             _localizer = localizer;
@@ -73,12 +73,12 @@ namespace Zaltavan.EC.Subscriptions.BackgroundJobs
 
                 // Consume remaining subscription items
                 var nowTimeUtc = DateTime.Now.Date.ToUniversalTime();
-                var queryable2 = (await _subscriptionItemRepository.GetQueryableAsync()).Where(x => x.State == SubscriptionItemStatus.Pending && x.EndTime < nowTimeUtc);
-                var consumableList2 = await _asyncExecuter.ToListAsync(queryable2);
+                var remainingQueryable = (await _subscriptionItemRepository.GetQueryableAsync()).Where(x => x.State == SubscriptionItemStatus.Pending && x.EndTime < nowTimeUtc);
+                var remainingItems = await _asyncExecuter.ToListAsync(remainingQueryable);
 
-                if (consumableList2.Count > 0)
+                if (remainingItems.Count > 0)
                 {
-                    foreach (var item in consumableList2)
+                    foreach (var item in remainingItems)
                     {
                         item.State = SubscriptionItemStatus.Consumed;
                         item.ConsumedDateTime = item.EndTime;
@@ -86,7 +86,7 @@ namespace Zaltavan.EC.Subscriptions.BackgroundJobs
                         item.Refundable = false;
                         _logger.LogInformation($"Tenant {args.TenantId}, {item.Name} (subscription id: {item.Id}) state updated from pending to consumed on {_clock.Now} for remaining subscription items");
                     }
-                    await _subscriptionItemRepository.UpdateManyAsync(consumableList2);
+                    await _subscriptionItemRepository.UpdateManyAsync(remainingItems);
                 }
             }
             await uow.CompleteAsync();

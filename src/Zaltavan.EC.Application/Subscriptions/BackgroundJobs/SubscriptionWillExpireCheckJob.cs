@@ -107,24 +107,24 @@ namespace Zaltavan.EC.Subscriptions.BackgroundJobs
                         Where(x=>x.SubscriptionBeginDateUtc != null && x.SubscriptionEndDateUtc != null)
                         .Where(x => x.SubscriptionEndDateUtc.Value.Date == checkRemainingDaysDate.Date && x.IsActive);
 
-                    var users = await _asyncExecuter.ToListAsync(query);
+                    var subscriptions = await _asyncExecuter.ToListAsync(query);
 
-                    _logger.LogInformation($"Tenant {args.TenantId} will expire Subscriptions count:{users.Count}");
+                    _logger.LogInformation($"Tenant {args.TenantId} will expire Subscriptions count:{subscriptions.Count}");
 
-                    foreach (var item in users)
+                    foreach (var subscription in subscriptions)
                     {
                         try
                         {
-                            var student = await _studentsAppService.GetByUserAsync(item.AppUserId);                            
-                            var user = await _appUserRepository.GetAsync(item.AppUserId);
-                            var resource = await _resourceRepository.FirstOrDefaultAsync(x => x.Id == item.ResourceId);
+                            var student = await _studentsAppService.GetByUserAsync(subscription.AppUserId);                            
+                            var user = await _appUserRepository.GetAsync(subscription.AppUserId);
+                            var resource = await _resourceRepository.FirstOrDefaultAsync(x => x.Id == subscription.ResourceId);
                             if (resource.IsOneTimeSubscription == false && student.IsActive && user.IsDeleted == false)
                             {
                                 await _distributedEventBus.PublishAsync(new SubscriptionWillExpireEto()
                                 {
-                                    TenantId = item.TenantId,
+                                    TenantId = subscription.TenantId,
                                     StudentId = student?.Id,
-                                    UserId = item.AppUserId,
+                                    UserId = subscription.AppUserId,
                                     StudentName = student?.Name,
                                     StudentNumber = student?.SerialNumber,
                                     UserName = user?.Surname + user?.Name,

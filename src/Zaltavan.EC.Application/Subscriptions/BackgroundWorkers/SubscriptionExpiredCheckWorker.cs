@@ -18,7 +18,7 @@ using Zaltavan.EC.Subscriptions.BackgroundJobs;
 
 namespace Zaltavan.EC.Subscriptions.BackgroundWorkers
 {
-    public class SubscriptionExpiredCheckCheckWorker : QuartzBackgroundWorkerBase
+    public class SubscriptionExpiredCheckWorker : QuartzBackgroundWorkerBase
     {
         private readonly QuartzBackgroundJobManager _quartzBackgroundJobManager;
         private readonly IUnitOfWorkManager _unitOfWorkManager;
@@ -26,7 +26,7 @@ namespace Zaltavan.EC.Subscriptions.BackgroundWorkers
         private readonly IClock _clock;
         private readonly IAsyncQueryableExecuter _asyncExecuter;
 
-        public SubscriptionExpiredCheckCheckWorker(
+        public SubscriptionExpiredCheckWorker(
             QuartzBackgroundJobManager quartzBackgroundJobManager,
             IUnitOfWorkManager unitOfWorkManager,
             IRepository<Tenant, Guid> tenantRepository,
@@ -40,11 +40,11 @@ namespace Zaltavan.EC.Subscriptions.BackgroundWorkers
             _clock = clock;
             _asyncExecuter = asyncExecuter;
             JobDetail = JobBuilder
-                .Create<SubscriptionExpiredCheckCheckWorker>()
-                .WithIdentity(nameof(SubscriptionExpiredCheckCheckWorker))
+                .Create<SubscriptionExpiredCheckWorker>()
+                .WithIdentity(nameof(SubscriptionExpiredCheckWorker))
                 .Build();
             Trigger = TriggerBuilder.Create()
-                .WithIdentity(nameof(SubscriptionExpiredCheckCheckWorker))
+                .WithIdentity(nameof(SubscriptionExpiredCheckWorker))
                 .StartNow()
                 .WithCronSchedule("0 36 11 * * ?")
                 .Build();
@@ -61,9 +61,9 @@ namespace Zaltavan.EC.Subscriptions.BackgroundWorkers
         {
             using (var uow = _unitOfWorkManager.Begin(requiresNew: true))
             {
-                var query1 = (await _tenantRepository.GetQueryableAsync()).Where(t => t.IsDeleted == false);
+                var query = (await _tenantRepository.GetQueryableAsync()).Where(t => t.IsDeleted == false);
 
-                List<Tenant> tenants = await _asyncExecuter.ToListAsync(query1);
+                List<Tenant> tenants = await _asyncExecuter.ToListAsync(query);
 
                 if (tenants.Count > 0)
                 {

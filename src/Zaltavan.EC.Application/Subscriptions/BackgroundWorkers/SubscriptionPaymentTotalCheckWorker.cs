@@ -61,9 +61,9 @@ namespace Zaltavan.EC.Subscriptions.BackgroundWorkers
         {
             using (var uow = _unitOfWorkManager.Begin(requiresNew: true))
             {
-                var query1 = (await _tenantRepository.GetQueryableAsync()).Where(t => t.IsDeleted == false);
+                var query = (await _tenantRepository.GetQueryableAsync()).Where(t => t.IsDeleted == false);
 
-                List<Tenant> tenants = await _asyncExecuter.ToListAsync(query1);
+                List<Tenant> tenants = await _asyncExecuter.ToListAsync(query);
 
                 if (tenants.Count > 0)
                 {

@@ -66,10 +66,10 @@ namespace Zaltavan.EC.Subscriptions.BackgroundWorkers
             {                
                 //查询所有租户
                 var query = (await _tenantRepository.GetQueryableAsync()).Where(t => t.IsDeleted == false);
-                var list = await _asyncExecuter.ToListAsync(query);
-                if (list.Count > 0)
+                var tenants = await _asyncExecuter.ToListAsync(query);
+                if (tenants.Count > 0)
                 {                    
-                    foreach (var t in list)
+                    foreach (var t in tenants)
                     {
                         //创建子租户数据库任务
                         await _quartzBackgroundJobManager.EnqueueAsync(

@@ -80,21 +80,21 @@ namespace Zaltavan.EC.Subscriptions.Exporting
                         );
 
 
-                    var itemRow1 = sheet.Column(6);
-                    itemRow1.Style.Numberformat.Format = "yyyy-MM-dd HH:mm:ss";
-                    itemRow1.AutoFit();
+                    var subscriptionBeginDateColumn = sheet.Column(6);
+                    subscriptionBeginDateColumn.Style.Numberformat.Format = "yyyy-MM-dd HH:mm:ss";
+                    subscriptionBeginDateColumn.AutoFit();
 
-                    var itemRow2 = sheet.Column(7);
-                    itemRow2.Style.Numberformat.Format = "yyyy-MM-dd HH:mm:ss";
-                    itemRow2.AutoFit();
+                    var subscriptionEndDateColumn = sheet.Column(7);
+                    subscriptionEndDateColumn.Style.Numberformat.Format = "yyyy-MM-dd HH:mm:ss";
+                    subscriptionEndDateColumn.AutoFit();
 
-                    var itemRow3 = sheet.Column(13);
-                    itemRow3.Style.Numberformat.Format = "yyyy-MM-dd HH:mm:ss";
-                    itemRow3.AutoFit();
+                    var currentCumulativePaymentBeginDateColumn = sheet.Column(13);
+                    currentCumulativePaymentBeginDateColumn.Style.Numberformat.Format = "yyyy-MM-dd HH:mm:ss";
+                    currentCumulativePaymentBeginDateColumn.AutoFit();
 
-                    var itemRow4 = sheet.Column(14);
-                    itemRow4.Style.Numberformat.Format = "yyyy-MM-dd HH:mm:ss";
-                    itemRow4.AutoFit();
+                    var currentCumulativePaymentEndDateColumn = sheet.Column(14);
+                    currentCumulativePaymentEndDateColumn.Style.Numberformat.Format = "yyyy-MM-dd HH:mm:ss";
+                    currentCumulativePaymentEndDateColumn.AutoFit();
                 });
         }
     }
