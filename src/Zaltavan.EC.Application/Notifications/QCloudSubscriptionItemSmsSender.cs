@@ -56,7 +56,7 @@ namespace Zaltavan.EC.Notifications
             IUnitOfWorkManager unitOfWorkManager,
             ISettingProvider settingProvider,
             ISmsSender smsSender,
-            ILogger<QCloudSubscriptionSmsSender> logger
+            ILogger<QCloudSubscriptionItemSmsSender> logger
             )
         {
 
@@ -161,14 +161,14 @@ namespace Zaltavan.EC.Notifications
 
 
                 string culture = "zh-Hans";
-                string cultureui = "zh-Hans";
+                string uiCulture = "zh-Hans";
                 if (defaultLangString.Split(";").Length > 1)
                 {
                     culture = defaultLangString.Split(";")[0];
-                    cultureui = defaultLangString.Split(";")[1];
+                    uiCulture = defaultLangString.Split(";")[1];
 
                 }
-                CultureHelper.Use(culture, cultureui);
+                CultureHelper.Use(culture, uiCulture);
 
 
 
@@ -359,14 +359,14 @@ namespace Zaltavan.EC.Notifications
 
 
                 string culture = "zh-Hans";
-                string cultureui = "zh-Hans";
+                string uiCulture = "zh-Hans";
                 if (defaultLangString.Split(";").Length > 1)
                 {
                     culture = defaultLangString.Split(";")[0];
-                    cultureui = defaultLangString.Split(";")[1];
+                    uiCulture = defaultLangString.Split(";")[1];
 
                 }
-                CultureHelper.Use(culture, cultureui);
+                CultureHelper.Use(culture, uiCulture);
 
 
 
@@ -387,11 +387,11 @@ namespace Zaltavan.EC.Notifications
 
 
                 var smsSenderEnabled = await _settingProvider.GetAsync<bool>("EC.SmsSender.Enabled", false);
-                string consumedNotifyToSubscriberTemplateId = await _settingProvider.GetOrNullAsync("EC.SmsSender.Subscription.SubscriptionItem.UndoConsumeNotifyToSubscriberTemplateId");
+                string undoConsumeNotifyToSubscriberTemplateId = await _settingProvider.GetOrNullAsync("EC.SmsSender.Subscription.SubscriptionItem.UndoConsumeNotifyToSubscriberTemplateId");
 
                 if (eventData.SubscriptionType == SubscriptionType.Number)
                 {
-                    consumedNotifyToSubscriberTemplateId = await _settingProvider.GetOrNullAsync("EC.SmsSender.Subscription.SubscriptionItem.UndoConsumeNotifyToSubscriberTemplateId_ByTimes");
+                    undoConsumeNotifyToSubscriberTemplateId = await _settingProvider.GetOrNullAsync("EC.SmsSender.Subscription.SubscriptionItem.UndoConsumeNotifyToSubscriberTemplateId_ByTimes");
                 }
 
                 if (smsSenderEnabled && !string.IsNullOrEmpty(phoneNumber) && isSendSms)
@@ -401,9 +401,9 @@ namespace Zaltavan.EC.Notifications
                         phoneNumber = "+86" + phoneNumber;
                     }
 
-                    _logger.LogInformation($"Tenant {eventData.TenantId} with template id {consumedNotifyToSubscriberTemplateId}, the phone number is {phoneNumber} {subscriberFullName} {changedTimeString} {resourceName} {startTimeString} {endTimeString} {amountString} {DateTime.Now}");
+                    _logger.LogInformation($"Tenant {eventData.TenantId} with template id {undoConsumeNotifyToSubscriberTemplateId}, the phone number is {phoneNumber} {subscriberFullName} {changedTimeString} {resourceName} {startTimeString} {endTimeString} {amountString} {DateTime.Now}");
                     var sms = new SmsMessage(phoneNumber, "placeholder");
-                    sms.Properties.Add("TemplateID", consumedNotifyToSubscriberTemplateId);
+                    sms.Properties.Add("TemplateID", undoConsumeNotifyToSubscriberTemplateId);
 
                     if (eventData.SubscriptionType == SubscriptionType.Number)
                     {

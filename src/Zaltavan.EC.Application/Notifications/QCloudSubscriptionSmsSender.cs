@@ -114,18 +114,18 @@ public class QCloudSubscriptionSmsSender
             {
                 defaultLanguage = "zh-Hans;zh-Hans";
             }
-            String uiCultureName = "zh-Hans";
             String cultureName = "zh-Hans";
-            var arr = defaultLanguage.Split(";");
-            if (arr.Length > 1)
+            String uiCultureName = "zh-Hans";
+            var languageParts = defaultLanguage.Split(";");
+            if (languageParts.Length > 1)
             {
-                uiCultureName = defaultLanguage.Split(';')[0];
-                cultureName = defaultLanguage.Split(';')[1];
+                cultureName = defaultLanguage.Split(';')[0];
+                uiCultureName = defaultLanguage.Split(';')[1];
             }
-            CultureHelper.Use(uiCultureName, cultureName);
+            CultureHelper.Use(cultureName, uiCultureName);
 
-            var costUnitName = _localizer["Xyuan"];
-            var costAmountString = string.Format($"{costUnitName}", eventData.CostAmount.ToString("N2"));
+            var costAmountFormat = _localizer["Xyuan"];
+            var costAmountString = string.Format(costAmountFormat, eventData.CostAmount.ToString("N2"));
 
             var paidTimeString = eventData.PaidTime?.ToString("MM/dd HH:mm");
 
@@ -269,18 +269,18 @@ public class QCloudSubscriptionSmsSender
             {
                 defaultLanguage = "zh-Hans;zh-Hans";
             }
-            String uiCultureName = "zh-Hans";
             String cultureName = "zh-Hans";
-            var arr = defaultLanguage.Split(";");
-            if (arr.Length > 1)
+            String uiCultureName = "zh-Hans";
+            var languageParts = defaultLanguage.Split(";");
+            if (languageParts.Length > 1)
             {
-                uiCultureName = defaultLanguage.Split(';')[0];
-                cultureName = defaultLanguage.Split(';')[1];
+                cultureName = defaultLanguage.Split(';')[0];
+                uiCultureName = defaultLanguage.Split(';')[1];
             }
-            CultureHelper.Use(uiCultureName, cultureName);
+            CultureHelper.Use(cultureName, uiCultureName);
 
-            var costUnitName = _localizer["Xyuan"];
-            var costAmountString = string.Format($"{costUnitName}", Math.Abs(eventData.CostAmount).ToString("N2"));
+            var costAmountFormat = _localizer["Xyuan"];
+            var costAmountString = string.Format(costAmountFormat, Math.Abs(eventData.CostAmount).ToString("N2"));
 
             var paidTimeString = eventData.PaidTime?.ToString("MM/dd HH:mm");
 
@@ -453,15 +453,15 @@ public class QCloudSubscriptionSmsSender
             {
                 defaultLanguage = "zh-Hans;zh-Hans";
             }
-            String uiCultureName = "zh-Hans";
             String cultureName = "zh-Hans";
-            var arr = defaultLanguage.Split(";");
-            if (arr.Length > 1)
+            String uiCultureName = "zh-Hans";
+            var languageParts = defaultLanguage.Split(";");
+            if (languageParts.Length > 1)
             {
-                uiCultureName = defaultLanguage.Split(';')[0];
-                cultureName = defaultLanguage.Split(';')[1];
+                cultureName = defaultLanguage.Split(';')[0];
+                uiCultureName = defaultLanguage.Split(';')[1];
             }
-            CultureHelper.Use(uiCultureName, cultureName);
+            CultureHelper.Use(cultureName, uiCultureName);
 
             var resourceName = eventData.ResourceName;
             var subscriptionRemainingDaysString = _localizer["XDay", eventData.SubscriptionRemainingDays];
@@ -597,15 +597,15 @@ public class QCloudSubscriptionSmsSender
             {
                 defaultLanguage = "zh-Hans;zh-Hans";
             }
-            String uiCultureName = "zh-Hans";
             String cultureName = "zh-Hans";
-            var arr = defaultLanguage.Split(";");
-            if (arr.Length > 1)
+            String uiCultureName = "zh-Hans";
+            var languageParts = defaultLanguage.Split(";");
+            if (languageParts.Length > 1)
             {
-                uiCultureName = defaultLanguage.Split(';')[0];
-                cultureName = defaultLanguage.Split(';')[1];
+                cultureName = defaultLanguage.Split(';')[0];
+                uiCultureName = defaultLanguage.Split(';')[1];
             }
-            CultureHelper.Use(uiCultureName, cultureName);
+            CultureHelper.Use(cultureName, uiCultureName);
 
             var resourceName = eventData.ResourceName;
             var expiringDateTimeString = eventData.ExpiringDateTime.ToString("yyyy-MM-dd");

@@ -560,42 +560,42 @@ namespace Zaltavan.EC.Subscriptions
                 var resource = await _resourceRepository.GetAsync(subscription.ResourceId);
                 if (student != null)
                 {
-                    var checkoutDate = (student.CheckOutDate != null ? (DateTime)student.CheckOutDate : Clock.Now.Date).AddDays(1);
-                    var subscriptionEndDate = subscription.SubscriptionEndDateUtc != null ? subscription.SubscriptionEndDateUtc.Value.ToLocalTime() : Clock.Now.Date.AddDays(1).AddSeconds(-1);
+                    var checkoutDate = (student.CheckOutDate ?? Clock.Now.Date).AddDays(1);
+                    var subscriptionEndDate = subscription.SubscriptionEndDateUtc?.ToLocalTime() ?? Clock.Now.Date.AddDays(1).AddSeconds(-1);
                     var diff = new TimeSpan(checkoutDate.Ticks - subscriptionEndDate.Ticks);
                     extendSubscription.ExtendDays = Convert.ToInt32(diff.TotalDays);
                     extendSubscription.Amount = Math.Round((decimal)extendSubscription.ExtendDays * (resource.DailyPrice ?? default), 2);
-                    var totalPaymentAmout = await _subscriptionPaymentManager.GetSubscriptionTotalPaymentAmountAsync(subscription.TenantId, subscription.Id);
+                    var totalPaymentAmount = await _subscriptionPaymentManager.GetSubscriptionTotalPaymentAmountAsync(subscription.TenantId, subscription.Id);
                     var cumulativePaymentAmount = await _subscriptionPaymentManager.GetSubscriptionCumulativePaymentAmountAsync(subscription.TenantId, subscription.Id);
-                    var refundAmount = await _subscriptionPaymentManager.GetSubscriptionCurrentCumulativePaymentAmountAsync(CurrentTenant.Id, subscription.Id, checkoutDate, subscriptionEndDate);
+                    var curCumulativePayment = await _subscriptionPaymentManager.GetSubscriptionCurrentCumulativePaymentAmountAsync(CurrentTenant.Id, subscription.Id, checkoutDate, subscriptionEndDate);
                     if (subscriptionEndDate > checkoutDate)
                     {
-                        extendSubscription.Amount = -Math.Round(refundAmount.Amount, 2);
+                        extendSubscription.Amount = -Math.Round(curCumulativePayment.Amount, 2);
                     }
                     var subscriptionBeginDate = subscription.SubscriptionBeginDateUtc?.ToLocalTime();
-                    var curCumulativeBeginDate = refundAmount.BeginDate?.ToLocalTime();
-                    var curCumulativeEndDate = refundAmount.EndDate?.ToLocalTime();
-                    var curResourceDailyPrice = refundAmount.ResourceDailyPrice == null ? 0 : Math.Round(refundAmount.ResourceDailyPrice.Value, 4, MidpointRounding.AwayFromZero);
+                    var curCumulativeBeginDate = curCumulativePayment.BeginDate?.ToLocalTime();
+                    var curCumulativeEndDate = curCumulativePayment.EndDate?.ToLocalTime();
+                    var curResourceDailyPrice = curCumulativePayment.ResourceDailyPrice == null ? 0 : Math.Round(curCumulativePayment.ResourceDailyPrice.Value, 4, MidpointRounding.AwayFromZero);
                     var remarks = string.Empty;
-                    if (refundAmount.SpanDays != refundAmount.ValidDays)
+                    if (curCumulativePayment.SpanDays != curCumulativePayment.ValidDays)
                     {
-                        int overageDays = (int)refundAmount.SpanDays - (int)refundAmount.ValidDays;
+                        int overageDays = curCumulativePayment.SpanDays - curCumulativePayment.ValidDays;
                         decimal overagePrice = overageDays * curResourceDailyPrice;
-                        var realRefund = Math.Round((refundAmount.Amount + overagePrice), 2);
+                        var realRefund = Math.Round((curCumulativePayment.Amount + overagePrice), 2);
                         remarks = L["RefundTheBalancePlaceholder", overageDays, overagePrice, realRefund];
                     }
                     var notes = $"({L["SubscriptionBeginDate"]} : {subscriptionBeginDate},"
                         + $" {L["SubscriptionEndDate"]} : {subscriptionEndDate},"
-                        + $"{L["TotalPaymentAmount"]} : {totalPaymentAmout.ToString("C", currentCultureInfo)},"
+                        + $"{L["TotalPaymentAmount"]} : {totalPaymentAmount.ToString("C", currentCultureInfo)},"
                         + $" {L["CumulativePaymentAmount"]} : {cumulativePaymentAmount.ToString("C", currentCultureInfo)},"
-                        + $" {L["CumulativePaymentValidItems"]} : {refundAmount.TotalValidDays},"
+                        + $" {L["CumulativePaymentValidItems"]} : {curCumulativePayment.TotalValidDays},"
                         + $" {L["CurrentCumulativePaymentBeginDate"]} : {curCumulativeBeginDate},"
                         + $" {L["CurrentCumulativePaymentEndDate"]} : {curCumulativeEndDate},"
-                        + $" {L["CurrentCumulativePaymentSpanDays"]} : {refundAmount.SpanDays},"
-                        + $" {L["CurrentCumulativePaymentValidDays"]} : {refundAmount.ValidDays},"
+                        + $" {L["CurrentCumulativePaymentSpanDays"]} : {curCumulativePayment.SpanDays},"
+                        + $" {L["CurrentCumulativePaymentValidDays"]} : {curCumulativePayment.ValidDays},"
                         + $" {L["CurrentResourceDailyPrice"]} : {curResourceDailyPrice},"
-                        + $" {L["CurrentCumulativePaymentAmount"]} : {Math.Round(refundAmount.Amount, 4, MidpointRounding.AwayFromZero)} {remarks})"
-                        + $" {L["CalculatedBySubscriptionItems", Math.Round(refundAmount.AmountBySubscriptionItems, 4, MidpointRounding.AwayFromZero), refundAmount.ValidDaysBySubscriptionItems, refundAmount.ValidDaysRemarkBySubscriptionItems, refundAmount.RefundableDaysBySubscriptionItems, refundAmount.RefundableDaysRemarkBySubscriptionItems]}";
+                        + $" {L["CurrentCumulativePaymentAmount"]} : {Math.Round(curCumulativePayment.Amount, 4, MidpointRounding.AwayFromZero)} {remarks})"
+                        + $" {L["CalculatedBySubscriptionItems", Math.Round(curCumulativePayment.AmountBySubscriptionItems, 4, MidpointRounding.AwayFromZero), curCumulativePayment.ValidDaysBySubscriptionItems, curCumulativePayment.ValidDaysRemarkBySubscriptionItems, curCumulativePayment.RefundableDaysBySubscriptionItems, curCumulativePayment.RefundableDaysRemarkBySubscriptionItems]}";
                     extendSubscription.Note = L["ExtendResourceNotePlaceholder", checkoutDate.AddDays(-1).ToString("D"), extendSubscription.ExtendDays.ToString(), notes];
                 }
             }
